@@ -49,7 +49,7 @@ namespace SyroNor.DirectoryMonitor.Common
 		{
 			lock ( _lock )
 			{
-				if ( _settingsFile != null && File.GetLastWriteTimeUtc( _settingsFile ) != _settingsFileWriteTime )
+				if ( File.GetLastWriteTimeUtc( _settingsFile ) != _settingsFileWriteTime )
 				{
 					_reload();
 
