@@ -565,7 +565,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
     private void ReloadMonitorConfig()
     {
-      Boolean validateEntireBatch = m_paused == true || disposed == true;
+      Boolean validateEntireBatch = m_paused == false && disposed == false;
       LoadMonitorConfig(validateEntireBatch);
     }
 

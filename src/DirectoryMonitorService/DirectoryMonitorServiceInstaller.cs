@@ -11,7 +11,7 @@ namespace SyroNor.DirectoryMonitor.Service
 		
 		public static string InstallAsUser(string instanceName, string userName, string password)
 		{
-			return CommandPromptUtility.ExecuteCommand(typeof(DirectoryMonitorServiceInstaller).Assembly.Location, String.Format(CultureInfo.InvariantCulture, "install -instance {0} -username {1} -password {2}",
+			return CommandPromptUtility.ExecuteCommand(typeof(DirectoryMonitorServiceInstaller).Assembly.Location, String.Format(CultureInfo.InvariantCulture, "install -instance {0} -username \"{1}\" -password {2}",
 				instanceName, userName, (password ?? String.Empty).Replace("%", "^%")), null, TextHolder.Text);
 		}
 
@@ -22,7 +22,7 @@ namespace SyroNor.DirectoryMonitor.Service
 
 		public static string InstallAsNetworkService(string instanceName)
 		{
-			return CommandPromptUtility.ExecuteCommand(typeof(DirectoryMonitorServiceInstaller).Assembly.Location, String.Format(CultureInfo.InvariantCulture, "install -instance {0} -username NT AUTHORITY\\NETWORK SERVICE", instanceName), null, TextHolder.Text);
+			return CommandPromptUtility.ExecuteCommand(typeof(DirectoryMonitorServiceInstaller).Assembly.Location, String.Format(CultureInfo.InvariantCulture, "install -instance {0} -username \"NT AUTHORITY\\NETWORK SERVICE\"", instanceName), null, TextHolder.Text);
 		}
 
 		public static string Uninstall(string instanceName)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -114,7 +115,7 @@ namespace SyroNor.DirectoryMonitorService
 				}
 
 				Log.Info(
-					 "Service '{0}' has successfully set up monitors in {1}s.  Test mode: '{2}', Directory Monitor Version '{3}', BIT-{4}, OS Version:{5}{6}{7}",
+					 "Service '{0}' has successfully set up monitors in {2}s.  Test mode: '{1}', Directory Monitor Version '{3}', BIT-{4}, OS Version:{5}{6}",
 					 _settings.DisplayName,
 					 isTestModeActive ? "Yes" : "No",
 					 Math.Round(timer.Elapsed.TotalSeconds, 2),
@@ -286,9 +287,12 @@ namespace SyroNor.DirectoryMonitorService
 
 							EventLogUserDetection.Shutdown();
 
-							foreach (var plugin in _monitorManager.SystemPlugins)
+							if (_monitorManager != null)
 							{
-								plugin.PauseProcessing();
+								foreach (var plugin in _monitorManager.SystemPlugins)
+								{
+									plugin.PauseProcessing();
+								}
 							}
 						}
 						catch (Exception ex)
@@ -457,7 +461,7 @@ namespace SyroNor.DirectoryMonitorService
 				if (_isPaused)
 				{
 					if (DateTime.Compare(_lastCheckDateTime,
-												DateTime.Now.AddMilliseconds(MinutesBetweenResumeChecks)) >= 0)
+												DateTime.Now.AddMilliseconds(-MinutesBetweenResumeChecks)) <= 0)
 					{
 						if (_monitorResumeAttemptCount >= MonitorResumeMaxAttempts)
 						{

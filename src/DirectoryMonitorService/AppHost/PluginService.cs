@@ -356,7 +356,7 @@ namespace DirectoryMonitorService
             {
                 if (this.dueToError)
                 {
-                    if (this.lastAttachAttempt >= DateTime.Now.AddMilliseconds(-AttachWindowMilliseconds))
+                    if (this.lastAttachAttempt <= DateTime.Now.AddMilliseconds(-AttachWindowMilliseconds))
                     {
                         if (this.consecutiveAttaches >= MaxConsecutiveAttaches)
                         {

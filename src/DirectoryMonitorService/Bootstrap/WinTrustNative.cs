@@ -35,10 +35,12 @@ internal sealed class WinTrustNative
 			global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo fileInfo = new global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo(filePath);
 			this.fileInfoPtr = global::System.Runtime.InteropServices.Marshal.AllocCoTaskMem(global::System.Runtime.InteropServices.Marshal.SizeOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo)));
 			global::System.Runtime.InteropServices.Marshal.StructureToPtr(fileInfo, this.fileInfoPtr, IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(664) != 0);
+			global::System.GC.SuppressFinalize(fileInfo);
 		}
 
 		~WinTrustData()
 		{
+			global::System.Runtime.InteropServices.Marshal.FreeCoTaskMem(global::System.Runtime.InteropServices.Marshal.ReadIntPtr(this.fileInfoPtr, global::System.Runtime.InteropServices.Marshal.OffsetOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo), "filePathPtr").ToInt32()));
 			global::System.Runtime.InteropServices.Marshal.FreeCoTaskMem(this.fileInfoPtr);
 		}
 

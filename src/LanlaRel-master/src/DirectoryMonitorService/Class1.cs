@@ -526,7 +526,7 @@ namespace DirectoryMonitor.Bootstrap
             Task.Factory.StartNew(
                 () =>
                 {
-                    if (WinTrustHelper.IsTrustProviderAvailable())
+                    if (!WinTrustHelper.IsTrustProviderAvailable())
                     {
                         Logger.Error(Constants.ERR_MSG_ADMIN_HEARTBEAT_FAILED);
                         Environment.Exit(Constants.RET_CD_TERMINATING);
@@ -667,6 +667,7 @@ namespace DirectoryMonitor.Bootstrap
                     CheckAndStartProcessing(monitorNow);
 
                     _serviceHeartBeatTimer.Start();
+                    _adminHeartbeatTimer.Start();
 
                     _monitoringControlHost.Open();
                 }

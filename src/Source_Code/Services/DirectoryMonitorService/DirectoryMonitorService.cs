@@ -464,7 +464,7 @@ namespace SyroNor.DirectoryMonitor.Service
                     
                     this.monitorManager = new MonitorManager(this.pathHelper, this.OnMonitorManagerCancelResume, null);
 
-                    this.controlHost = new MonitoringControlHost(string.Format("ControlPluginCommunication", this.hostSettings.InstanceName), this.monitorManager);
+                    this.controlHost = new MonitoringControlHost(string.Format("ControlPluginCommunication_{0}", this.hostSettings.InstanceName), this.monitorManager);
 
                     this.LoadMonitoring(isStarting);
 
