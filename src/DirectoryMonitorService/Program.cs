@@ -1,63 +1,54 @@
-namespace DirectoryMonitor.Bootstrap
+using System;
+using System.Reflection;
+using SyroNor.Core.Logging;
+using SyroNor.DirectoryMonitor.Service;
+using SyroNor.Utility;
+using Topshelf;
+
+namespace SyroNor.DirectoryMonitor.Service
 {
-	using System;
-	using System.Reflection;
-	using SyroNor.Core;
-	using SyroNor.DirectoryMonitor.Common.Model;
-
-	using Topshelf;
-
 	public static class Program
 	{
-		internal const string ServiceName = "DirectoryMonitor";
-
-		[MTAThread]
-		private static void Main()
+		public static void Main( string[] args )
 		{
-			StrongNameChecker.VerifyAssemblySignature();
-			Bootstrapper.Initialize();
-			if (!InstanceMarkerI.Invoke())
-				Environment.Exit(1);
-			InitializeDefaults();
-			InstanceMarkerAm.Invoke();
-			Host host = HostFactory.New(x =>
-			                            	{
-			                            		x.Service<DirectoryMonitorService>(settings => new DirectoryMonitorService(settings));
-			                            		x.SetDisplayName(SyroNorDatabaseMonitorProduct.Name);
-			                            		x.SetServiceName("SyroNorDatabaseMonitor");
-			                            		x.SetDescription(((AssemblyDescriptionAttribute)Assembly.GetEntryAssembly().GetCustomAttributes(typeof (AssemblyDescriptionAttribute), false)[0]).
-			                            		                 	Description);
-			                            		x.StartAutomatically();
-			                            		x.EnablePauseAndContinue();
-			                            		x.EnableShutdown();
-			                            		x.EnableServiceRecovery(rc =>
-			                            		                        	{
-			                            		                        		rc.RestartService(delayInMinutes: 1);
+			if ( NativeMethods.CheckStrongNameValid() == false )
+			{
+				Environment.Exit( 1 );
+			}
 
-			                            		                        		rc.RestartService(delayInMinutes: 1);
+			var host = HostFactory.New(
+				hostConfigurator =>
+				{
+					hostConfigurator.Service<DirectoryMonitorServiceComponent>(
+						serviceManager =>
+						new DirectoryMonitorServiceComponent( serviceManager ) );
 
-			                            		                        		rc.RestartService(delayInMinutes: 1);
+					hostConfigurator.SetDisplayName( Resources.ServiceDisplayName );
+					hostConfigurator.SetServiceName( Resources.ServiceName );
+					hostConfigurator.SetDescription(
+						((AssemblyDescriptionAttribute) Assembly.GetEntryAssembly().GetCustomAttributes( typeof ( AssemblyDescriptionAttribute ), false )[0]).Description );
 
-			                            		                        		rc.OnCrashOnly();
+					hostConfigurator.StartAutomatically();
+					hostConfigurator.EnablePauseAndContinue();
+					hostConfigurator.EnableShutdown();
 
-			                            		                        		// set the reset interval to one day
-			                            		                        		rc.SetResetPeriod(days: 1);
-			                            		                        	});
-			                            	});
+					hostConfigurator.EnableServiceRecovery( recoveryConfigurator =>
+						{
+							recoveryConfigurator.RestartService( 1 );
+							recoveryConfigurator.SetResetPeriod( 1 );
+						} );
+				} );
+
 			try
 			{
-				TopshelfExitCode exitCode = host.Run();
-				InstanceMarkerAj.Invoke("Service host exited with code {0}.", new object[] { exitCode });
-			}
-			catch (Exception ex)
-			{
-				InstanceMarkerC.Invoke(ex, "The service host failed to run.", new object[0]);
-			}
-		}
+				var rc = host.Run();
 
-		private static void InitializeDefaults()
-		{
-			DefaultMarkerA.Default.Invoke();
+				Log.InfoFormat( Resources.ServiceExitingWithCode, rc );
+			}
+			catch ( Exception ex )
+			{
+				Log.Error( Resources.ServiceThrewException, ex );
+			}
 		}
 	}
 }

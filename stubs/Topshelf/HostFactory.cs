@@ -1,5 +1,5 @@
 // A small replacement for the Topshelf package, which NuGet does not serve here: own code written from the callers
-// in Program.4.cs and DirectoryMonitorServiceComponent.cs, with only the members they use. It runs the service from
+// in Program.cs and DirectoryMonitorServiceComponent.cs, with only the members they use. It runs the service from
 // the console, as Topshelf does; there is no install or uninstall. The settings that only the Windows service manager
 // reads (start mode, pause and shutdown acceptance, recovery, service name, description) are kept and have no effect.
 using System;

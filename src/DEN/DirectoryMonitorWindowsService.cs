@@ -26,7 +26,7 @@ namespace DEN
 	/// <summary>
 	/// Provides Directory Monitor Windows Service functionality.
 	/// </summary>
-	public sealed class DEN : ServiceControl, ServiceSuspend, ServiceShutdown, ServiceCustomCommand, IDisposable
+	public sealed class DirectoryMonitorWindowsService : ServiceControl, ServiceSuspend, ServiceShutdown, ServiceCustomCommand, IDisposable
 	{
 		#region Private Fields
 
@@ -51,10 +51,10 @@ namespace DEN
 		#region Public Constructor
 
 		/// <summary>
-		/// Constructs a new instance of <see cref="DEN"/>.
+		/// Constructs a new instance of <see cref="DirectoryMonitorWindowsService"/>.
 		/// </summary>
 		/// <param name="p_Setting">A <see cref="HostSettings"/> object containing Topshelf service initialization settings.</param>
-		public DEN(HostSettings p_Setting)
+		public DirectoryMonitorWindowsService(HostSettings p_Setting)
 		{
 			_Settings = p_Setting;
 			AppDomain.CurrentDomain.UnhandledException += HandleUnhandledException;
