@@ -30,20 +30,20 @@ namespace DEN
 	{
 		#region Private Fields
 
-		private const int ServiceFailedMessageBoxIntervals = 30000;
-		private const int UnhandledExceptionIntervals = 3500;
+		private const int ResumeCheckInterval = 30000;
+		private const int AvailabilityCheckInterval = 3500;
 		private const byte MaximumConsecutiveCrashes = 6;
 		private static readonly object _SynchRoot = new object();
 		private readonly HostSettings _Settings;
-		private readonly System.Timers.Timer _CrashTimer = new System.Timers.Timer(UnhandledExceptionIntervals);
-		private readonly System.Timers.Timer _MonitoringTimer = new System.Timers.Timer(ServiceFailedMessageBoxIntervals);
+		private readonly System.Timers.Timer _AvailabilityTimer = new System.Timers.Timer(AvailabilityCheckInterval);
+		private readonly System.Timers.Timer _ResumeTimer = new System.Timers.Timer(ResumeCheckInterval);
 		private PathHelper _Path;
 		private MonitorManager _MonitorManager;
 		private EventsManager _EventsManager;
 		private MonitoringControlHost _CmdHost;
 		private DateTime _CrashCheckTime = DateTime.Now;
 		private byte _Crashes = default;
-		private bool _ErrorEncountered = default;
+		private bool _Paused = default;
 		private bool _Disposed = default;
 
 		#endregion Private Fields
@@ -59,8 +59,8 @@ namespace DEN
 			_Settings = p_Setting;
 			AppDomain.CurrentDomain.UnhandledException += HandleUnhandledException;
 			TaskScheduler.UnobservedTaskException += HandleUnobservedTaskException;
-			this._CrashTimer.Elapsed += _CrashTimer_Elapsed;
-			this._MonitoringTimer.Elapsed += _MonitoringTimer_Elapsed;
+			this._AvailabilityTimer.Elapsed += _AvailabilityTimer_Elapsed;
+			this._ResumeTimer.Elapsed += _ResumeTimer_Elapsed;
 		}
 
 		#endregion Public Constructors
@@ -168,11 +168,11 @@ namespace DEN
 				if (!_Disposed)
 				{
 					PerformStartupProcessing(false);
-                    _MonitoringTimer.Stop();
+                    _ResumeTimer.Stop();
                     _Crashes = default;
-                    if (_ErrorEncountered)
+                    if (_Paused)
                     {
-                        _ErrorEncountered = false;
+                        _Paused = false;
                         Log.Info("Recycling {0} on {ServiceMachineName}.", _Settings.DisplayName);
                         ProxyConfig.Load(_Path.ProxySettingsFile);
                         if (File.Exists(PathHelper.UnlockKeysFile))
@@ -192,11 +192,11 @@ namespace DEN
                                         var l_Started = l_Monitor.StartMonitoring();
                                     }
                                 }
-                                _CrashTimer.Start();
+                                _AvailabilityTimer.Start();
                             }
                             catch (Exception ex)
                             {
-                                _ErrorEncountered = false;
+                                _Paused = false;
                                 Log.Fatal(ex, "Error occurred resuming {0} on {ServiceMachineName}!", _Settings.DisplayName);
                                 throw;
                             }
@@ -204,7 +204,7 @@ namespace DEN
                         else
                         {
                             hostControl?.Stop();
-                            _ErrorEncountered = false;
+                            _Paused = false;
                             return false;
                         }
                         Log.Info("{0} resumed on {ServiceMachineName}.", _Settings.DisplayName);
@@ -230,15 +230,15 @@ namespace DEN
 				{
 					PerformStartupProcessing(false);
 				}
-				if (!_Disposed && !_ErrorEncountered)
+				if (!_Disposed && !_Paused)
 				{
-					_ErrorEncountered = true;
+					_Paused = true;
 					Log.Info("Pausing {0} on {ServiceMachineName}.", _Settings.DisplayName);
                     if (File.Exists(PathHelper.UnlockKeysFile))
                     {
                         try
                         {
-                            _CrashTimer.Stop();
+                            _AvailabilityTimer.Stop();
                             if (_MonitorManager != null)
                             {
                                 foreach (var l_Monitor in _MonitorManager.Monitors)
@@ -256,7 +256,7 @@ namespace DEN
                         }
                         catch (Exception ex)
                         {
-                            _ErrorEncountered = false;
+                            _Paused = false;
                             Log.Fatal(ex, "Error occurred pausing {0} on {ServiceMachineName}!", _Settings.DisplayName);
                             throw;
                         }
@@ -264,10 +264,10 @@ namespace DEN
                     else
                     {
                         hostControl?.Stop();
-                        _ErrorEncountered = false;
+                        _Paused = false;
                         return false;
                     }
-                    _MonitoringTimer.Start();
+                    _ResumeTimer.Start();
                     Log.Info("Service {0} paused on {ServiceMachineName}.", _Settings.DisplayName);
                 }
             }
@@ -291,7 +291,7 @@ namespace DEN
 					case 0:
 						return;
 					case 1:
-						if (!_ErrorEncountered)
+						if (!_Paused)
 						{
 							Log.Info("User sent command to submit unhandled exception, providing details to Exceptionless for processing on {ServiceMachineName}.", _Settings.DisplayName);
 							var l_Submitted = Pause(hostControl);
@@ -336,8 +336,8 @@ namespace DEN
 			if (!_Disposed)
 			{
 				_Disposed = true;
-				_CrashTimer?.Dispose();
-				_MonitoringTimer?.Dispose();
+				_AvailabilityTimer?.Dispose();
+				_ResumeTimer?.Dispose();
 				_CmdHost?.Dispose();
 				_CmdHost = null;
 				_MonitorManager?.Dispose();
@@ -373,7 +373,7 @@ namespace DEN
 			}
 		}
 
-		private void _CrashTimer_Elapsed(object sender, ElapsedEventArgs e)
+		private void _AvailabilityTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
 			if (!_Disposed)
 			{
@@ -381,11 +381,11 @@ namespace DEN
 			}
 		}
 
-		private void _MonitoringTimer_Elapsed(object sender, ElapsedEventArgs e)
+		private void _ResumeTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
 			if (!_Disposed)
 			{
-				if (_ErrorEncountered)
+				if (_Paused)
 				{
 					if (_CrashCheckTime < DateTime.Now.AddMilliseconds(ServiceConstants.CrashCheckInterval))
 					{
@@ -402,15 +402,15 @@ namespace DEN
 						}
 						else
 						{
-							var l_MonitoringDevency = Process.GetProcessesByName(ServiceConstants.ServiceName).FirstOrDefault();
-							if (l_MonitoringDevency != null)
+							var l_Process = Process.GetProcessesByName(ServiceConstants.ServiceName).FirstOrDefault();
+							if (l_Process != null)
 							{
-								if (!l_MonitoringDevency.HasExited)
+								if (!l_Process.HasExited)
 								{
 									_CrashCheckTime = DateTime.Now;
 									_Crashes++;
-									Log.Debug("Monitor Service process with id {ProcessId} still running. Crash count is {Crashes}.", l_MonitoringDevency.Id, _Crashes);
-									if (!l_MonitoringDevency.Responding)
+									Log.Debug("Monitor Service process with id {ProcessId} still running. Crash count is {Crashes}.", l_Process.Id, _Crashes);
+									if (!l_Process.Responding)
 									{
 										Log.Warn("Service process is still running but is not responding. Manual service restart is required, or maximum consecutive crashes will be reached and service must be restarted.");
 									}
@@ -437,7 +437,7 @@ namespace DEN
                     _MonitorManager = new MonitorManager(_Path,
                         () =>
                         {
-                            var l_StartMonitoring = !_Disposed && !_ErrorEncountered;
+                            var l_StartMonitoring = !_Disposed && !_Paused;
                             LoadMonitoringSystem(l_StartMonitoring);
                         },
                         null);
@@ -445,17 +445,17 @@ namespace DEN
                         string.Format(ServiceConstants.ControlHostNameFormat, _Settings.InstanceName),
                         _MonitorManager);
                     LoadMonitoringSystem(p_StartMonitoring);
-                    _CrashTimer.Start();
+                    _AvailabilityTimer.Start();
                     _CmdHost.StartControlHost();
                 }
             }
         }
 
-		private void LoadMonitoringSystem(bool p_EnsureLicensedDirectoriesAreMonitored)
+		private void LoadMonitoringSystem(bool p_StartMonitoring)
 		{
 			if (!_Disposed)
 			{
-				if (!_ErrorEncountered)
+				if (!_Paused)
 				{
 
 					try
@@ -478,7 +478,7 @@ namespace DEN
 					}
 					Log.Info(ServiceConstants.MonitorsLoadedLogEntry, _MonitorManager.Monitors.Count(), _Path.MonitoringSettingsFile);
 
-					if (p_EnsureLicensedDirectoriesAreMonitored)
+					if (p_StartMonitoring)
 					{
 						Parallel.ForEach(_MonitorManager.Monitors,
 							l_Monitor =>

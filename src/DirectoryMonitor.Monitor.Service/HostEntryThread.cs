@@ -477,7 +477,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
       }
     }
 
-    private void LoadMonitorConfig(Boolean validateEntireBatch)
+    private void LoadMonitorConfig(Boolean startMonitoring)
     {
       if (!disposed)
       {
@@ -486,7 +486,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
           try
           {
             IEnumerable<FileSystemMonitor> monitors = m_TheMonitorManager.Load(
-              OnCompletedWork,
+              OnMonitoringEvent,
               delegate(object sender, PluginErrorEventArgs args)
               {
                 Log.Error(args.Error,
@@ -510,7 +510,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
           Log.Info("Service loaded {0} file system monitors from {1}",
                    m_TheMonitorManager.Monitors.Count(), m_PathHelper.MonitoringSettingsFile);
 
-          if (validateEntireBatch)
+          if (startMonitoring)
           {
             var parallelResult = Parallel.ForEach(m_TheMonitorManager.Monitors,
                                                   delegate(FileSystemMonitor monitor)
@@ -565,11 +565,11 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
     private void ReloadMonitorConfig()
     {
-      Boolean validateEntireBatch = m_paused == false && disposed == false;
-      LoadMonitorConfig(validateEntireBatch);
+      Boolean startMonitoring = m_paused == false && disposed == false;
+      LoadMonitorConfig(startMonitoring);
     }
 
-    private void OnCompletedWork(object sender, MonitoringEventArgs e)
+    private void OnMonitoringEvent(object sender, MonitoringEventArgs e)
     {
       if (e != null)
       {

@@ -34,7 +34,7 @@ namespace SyroNor.DirectoryMonitor.Service
 
         private const int MonitoringControlTimeout = 3500;
 
-        private const byte MaxMonitoringCount = 6;
+        private const byte MaxResumeAttempts = 6;
 
         private readonly HostSettings hostSettings;
 
@@ -48,10 +48,10 @@ namespace SyroNor.DirectoryMonitor.Service
         private EventsManager eventsManager;
         private MonitoringControlHost controlHost;
 
-        private byte monitoringExceptionsCount;
-        private DateTime monitoringDisabledTime = DateTime.Now;
+        private byte resumeAttempts;
+        private DateTime lastResumeAttempt = DateTime.Now;
 
-        private bool isDisabled;
+        private bool isPaused;
         private bool isDisposed;
 
         public DirectoryMonitorService(HostSettings settings)
@@ -161,11 +161,11 @@ namespace SyroNor.DirectoryMonitor.Service
                 this.StartMonitoring(isStarting: false);
 
                 this.monitoringWatchdogTimer.Stop();
-                this.monitoringExceptionsCount = 0;
+                this.resumeAttempts = 0;
 
-                if (this.isDisabled)
+                if (this.isPaused)
                 {
-                    this.isDisabled = false;
+                    this.isPaused = false;
 
                     Log.Info(LoggingMessages.ResumingService, this.hostSettings.DisplayName);
 
@@ -190,7 +190,7 @@ namespace SyroNor.DirectoryMonitor.Service
                         }
                         catch (Exception exception)
                         {
-                            this.isDisabled = true;
+                            this.isPaused = true;
 
                             Log.Fatal(exception, LoggingMessages.FailedToResumeService, this.hostSettings.DisplayName);
                             throw;
@@ -203,7 +203,7 @@ namespace SyroNor.DirectoryMonitor.Service
                             hostControl.Stop();
                         }
 
-                        this.isDisabled = true;
+                        this.isPaused = true;
                         return false;
                     }
 
@@ -235,9 +235,9 @@ namespace SyroNor.DirectoryMonitor.Service
 
                 this.StartMonitoring(isStarting: false);
 
-                if (!this.isDisabled)
+                if (!this.isPaused)
                 {
-                    this.isDisabled = true;
+                    this.isPaused = true;
 
                     Log.Info(LoggingMessages.PausingService, this.hostSettings.DisplayName);
 
@@ -261,7 +261,7 @@ namespace SyroNor.DirectoryMonitor.Service
                         }
                         catch (Exception exception)
                         {
-                            this.isDisabled = false;
+                            this.isPaused = false;
 
                             Log.Fatal(exception, LoggingMessages.FailedToPauseService, this.hostSettings.DisplayName);
                             throw;
@@ -274,7 +274,7 @@ namespace SyroNor.DirectoryMonitor.Service
                             hostControl.Stop();
                         }
 
-                        this.isDisabled = false;
+                        this.isPaused = false;
                         return false;
                     }
 
@@ -305,14 +305,14 @@ namespace SyroNor.DirectoryMonitor.Service
                         break;
 
                     case DirectoryMonitorService.CustomCommandRestore:
-                        if (!this.isDisabled)
+                        if (!this.isPaused)
                         {
                             Log.Info(LoggingMessages.RestartingService, this.hostSettings.DisplayName);
                             var restarting = this.Pause(hostControl);
                         }
 
-                        this.monitoringDisabledTime = DateTime.Now;
-                        this.monitoringExceptionsCount = 0;
+                        this.lastResumeAttempt = DateTime.Now;
+                        this.resumeAttempts = 0;
                         break;
 
                     case DirectoryMonitorService.CustomCommandPause:
@@ -408,31 +408,31 @@ namespace SyroNor.DirectoryMonitor.Service
         {
             if (!this.isDisposed)
             {
-                if (this.isDisabled)
+                if (this.isPaused)
                 {
-                    if (this.monitoringDisabledTime <= DateTime.Now.AddMilliseconds(-MonitoringControlTimeout))
+                    if (this.lastResumeAttempt <= DateTime.Now.AddMilliseconds(-MonitoringControlTimeout))
                     {
-                        if (this.monitoringExceptionsCount >= MaxMonitoringCount)
+                        if (this.resumeAttempts >= MaxResumeAttempts)
                         {
                             Log.Warn(LoggingMessages.AttemptingToResumeDespiteActiveMonitoringControl, TimeSpan.FromMilliseconds(WatchdogInterval).TotalSeconds);
                             var resuming = this.Continue(null);
                         }
                         else if (ProcessChecker.IsAlreadyRunning(AppInfo.MonitoringControlProcessName, this.hostSettings.InstanceName))
                         {
-                            this.monitoringDisabledTime = DateTime.Now;
-                            this.monitoringExceptionsCount++;
+                            this.lastResumeAttempt = DateTime.Now;
+                            this.resumeAttempts++;
 
-                            Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed, this.monitoringExceptionsCount);
+                            Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed, this.resumeAttempts);
                         }
                         else
                         {
                             var controlProcess = Process.GetProcessesByName(AppInfo.MonitoringControlProcessName).FirstOrDefault();
                             if (controlProcess != null && !controlProcess.HasExited)
                             {
-                                this.monitoringDisabledTime = DateTime.Now;
-                                this.monitoringExceptionsCount++;
+                                this.lastResumeAttempt = DateTime.Now;
+                                this.resumeAttempts++;
 
-                                Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed_2, controlProcess.Id, this.monitoringExceptionsCount);
+                                Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed_2, controlProcess.Id, this.resumeAttempts);
 
                                 if (!controlProcess.Responding)
                                 {
@@ -451,7 +451,7 @@ namespace SyroNor.DirectoryMonitor.Service
                 }
             }
 
-            this.monitoringExceptionsCount = 0;
+            this.resumeAttempts = 0;
         }
 
         private void StartMonitoring(bool isStarting)
@@ -462,7 +462,7 @@ namespace SyroNor.DirectoryMonitor.Service
                 {
                     this.eventsManager = new EventsManager(this.pathHelper, LocalDatabaseType.LogEventDb);
                     
-                    this.monitorManager = new MonitorManager(this.pathHelper, this.OnMonitorManagerCancelResume, null);
+                    this.monitorManager = new MonitorManager(this.pathHelper, this.ReloadMonitoring, null);
 
                     this.controlHost = new MonitoringControlHost(string.Format("ControlPluginCommunication_{0}", this.hostSettings.InstanceName), this.monitorManager);
 
@@ -481,7 +481,7 @@ namespace SyroNor.DirectoryMonitor.Service
 
             if (!this.isDisposed)
             {
-                if (!this.isDisabled)
+                if (!this.isPaused)
                 {
                     try
                     {
@@ -535,13 +535,13 @@ namespace SyroNor.DirectoryMonitor.Service
             ExceptionlessHelper.SubmitError(System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(), LicenseChecker.GetLicenseDetails(PathHelper.UnlockKeysFile), LoggingMessages.TaskSchedulerException, e.Exception);
         }
 
-        private void OnMonitorManagerCancelResume()
+        private void ReloadMonitoring()
         {
             var isStarting = true;
 
             if (!this.isDisposed)
             {
-                isStarting = this.isDisabled == false;
+                isStarting = this.isPaused == false;
             }
 
             this.LoadMonitoring(isStarting);

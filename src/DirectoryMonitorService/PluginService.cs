@@ -58,7 +58,7 @@ namespace DirectoryMonitorService
 
         private byte consecutiveAttaches;
 
-        private bool dueToError;
+        private bool paused;
 
         private bool disposed;
 
@@ -77,7 +77,7 @@ namespace DirectoryMonitorService
 
             this.pathHelper = new PathHelper(this.hostSettings.InstanceName);
             this.eventsManager = new EventsManager(this.pathHelper);
-            this.monitorManager = new MonitorManager(this.pathHelper, this.DetachAddin, this.Initialize);
+            this.monitorManager = new MonitorManager(this.pathHelper, this.ReloadMonitors, this.Initialize);
             this.controlHost = new MonitoringControlHost(Resx.ControlEndpointPrefix + this.hostSettings.InstanceName, this.monitorManager);
             
             this.healthCheckerTimer.Elapsed += this.CheckManagerAvailability;
@@ -90,7 +90,7 @@ namespace DirectoryMonitorService
         {
             var testModeFileExists = File.Exists(PathHelper.TestModeFile);
 
-            Cleanup();
+            DeleteTestModeFile();
 
             Log.Info(Resx.ServiceStarting, this.hostSettings.DisplayName, testModeFileExists ? Resx.RunningInTestMode : string.Empty);
 
@@ -123,7 +123,7 @@ namespace DirectoryMonitorService
                          Environment.OSVersion.VersionString,
                          Environment.NewLine);
 
-                Cleanup();
+                DeleteTestModeFile();
 
                 return true;
             }
@@ -137,7 +137,7 @@ namespace DirectoryMonitorService
 
             lock (locker)
             {
-                Cleanup();
+                DeleteTestModeFile();
 
                 try
                 {
@@ -168,9 +168,9 @@ namespace DirectoryMonitorService
                     this.autoAttachTimer.Stop();
                     this.consecutiveAttaches = 0;
 
-                    if (this.dueToError)
+                    if (this.paused)
                     {
-                        this.dueToError = false;
+                        this.paused = false;
 
                         Log.Info(Resx.ResumeMonitoring, this.hostSettings.DisplayName);
 
@@ -191,7 +191,7 @@ namespace DirectoryMonitorService
                             }
                             catch (Exception ex)
                             {
-                                this.dueToError = true;
+                                this.paused = true;
                                 Log.Fatal(ex, Resx.ResumeError, this.hostSettings.DisplayName);
                                 throw;
                             }
@@ -199,7 +199,7 @@ namespace DirectoryMonitorService
                         else
                         {
                             hostControl?.Stop();
-                            this.dueToError = false;
+                            this.paused = false;
                             return false;
                         }
 
@@ -217,9 +217,9 @@ namespace DirectoryMonitorService
             {
                 if (!this.disposed)
                 {
-                    if (!this.dueToError)
+                    if (!this.paused)
                     {
-                        this.dueToError = true;
+                        this.paused = true;
 
                         Log.Info(Resx.PauseMonitoring, this.hostSettings.DisplayName);
 
@@ -240,7 +240,7 @@ namespace DirectoryMonitorService
                             }
                             catch (Exception ex)
                             {
-                                this.dueToError = true;
+                                this.paused = true;
                                 Log.Fatal(ex, Resx.PauseError, this.hostSettings.DisplayName);
                                 throw;
                             }
@@ -248,7 +248,7 @@ namespace DirectoryMonitorService
                         else
                         {
                             hostControl?.Stop();
-                            this.dueToError = false;
+                            this.paused = false;
                             return false;
                         }
 
@@ -275,7 +275,7 @@ namespace DirectoryMonitorService
                     case (int)CustomServiceCommand.None:
                         break;
                     case (int)CustomServiceCommand.ResetAll:
-                        if (!this.dueToError)
+                        if (!this.paused)
                         {
                             Log.Info(Resx.ResetAllFromManager, this.hostSettings.DisplayName);
                             this.Pause(hostControl);
@@ -323,7 +323,7 @@ namespace DirectoryMonitorService
 
         #region Private Methods
 
-        private static void Cleanup()
+        private static void DeleteTestModeFile()
         {
             if (File.Exists(PathHelper.TestModeFile))
             {
@@ -354,7 +354,7 @@ namespace DirectoryMonitorService
         {
             if (!this.disposed)
             {
-                if (this.dueToError)
+                if (this.paused)
                 {
                     if (this.lastAttachAttempt <= DateTime.Now.AddMilliseconds(-AttachWindowMilliseconds))
                     {
@@ -408,14 +408,14 @@ namespace DirectoryMonitorService
         {
             if (!this.disposed)
             {
-                if (!this.dueToError)
+                if (!this.paused)
                 {
                     StringBuilder errorMessage;
 
                     try
                     {
                         // Loading monitors does not start them.
-                        var _ = this.monitorManager.Load(this.MonitorEventRaised, MonitorDonePathEventRaised);
+                        var _ = this.monitorManager.Load(this.MonitorEventRaised, PluginErrorRaised);
                     }
                     catch (ReflectionTypeLoadException ex)
                     {
@@ -462,9 +462,9 @@ namespace DirectoryMonitorService
             ExceptionlessHelper.SubmitError(Assembly.GetEntryAssembly().GetName().Version.ToString(), KeyFileManager.ReadKey(PathHelper.UnlockKeysFile), Resx.UnobservedTaskException, e.Exception);
         }
 
-        private void DetachAddin()
+        private void ReloadMonitors()
         {
-            this.Initialize(this.disposed ? false : this.dueToError == false);
+            this.Initialize(this.disposed ? false : this.paused == false);
         }
 
         private void MonitorEventRaised(object sender, MonitoringEventArgs e)
@@ -476,7 +476,7 @@ namespace DirectoryMonitorService
             }
         }
 
-        private static void MonitorDonePathEventRaised(object sender, PluginErrorEventArgs e)
+        private static void PluginErrorRaised(object sender, PluginErrorEventArgs e)
         {
             Log.Error(e.Error, Resx.OthersFailedLoadError);
         }

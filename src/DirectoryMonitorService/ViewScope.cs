@@ -30,7 +30,7 @@ namespace DirectoryMonitorService
         private readonly MonitoringControlHost controlHost;
         private readonly Topshelf.Runtime.HostSettings hostSettings;
         private readonly Timer heartbeatTimer;
-        private readonly Timer systemTimer;
+        private readonly Timer resumeTimer;
         private DateTime lastActivity;
         private byte activationAttempts;
         private bool isPaused;
@@ -43,7 +43,7 @@ namespace DirectoryMonitorService
         public ViewScope(Topshelf.Runtime.HostSettings settings)
         {
             heartbeatTimer = new Timer(TimeSpan.FromSeconds(60).TotalMilliseconds);
-            systemTimer = new Timer(TimeSpan.FromSeconds(64).TotalMilliseconds);
+            resumeTimer = new Timer(TimeSpan.FromSeconds(64).TotalMilliseconds);
             lastActivity = DateTime.Now;
             hostSettings = settings;
 
@@ -56,7 +56,7 @@ namespace DirectoryMonitorService
             controlHost = new MonitoringControlHost(string.Concat("DirectoryMonitorControl_", hostSettings.InstanceName), monitorManager);
 
             heartbeatTimer.Elapsed += this.OnHeartbeatElapsed;
-            systemTimer.Elapsed += this.OnSystemTimerElapsed;
+            resumeTimer.Elapsed += this.OnResumeTimerElapsed;
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace DirectoryMonitorService
                 heartbeatTimer.Dispose();
             }
 
-            if (systemTimer != null)
+            if (resumeTimer != null)
             {
-                systemTimer.Dispose();
+                resumeTimer.Dispose();
             }
 
             if (monitorManager != null)
@@ -188,7 +188,7 @@ namespace DirectoryMonitorService
             {
                 if (!isDisposed)
                 {
-                    systemTimer.Stop();
+                    resumeTimer.Stop();
                     activationAttempts = 0;
 
                     if (isPaused)
@@ -283,7 +283,7 @@ namespace DirectoryMonitorService
                         return true;
                     }
 
-                    systemTimer.Start();
+                    resumeTimer.Start();
                     Log.Info("Directory Monitor service paused, instance {0}", hostSettings.DisplayName);
                 }
             }
@@ -378,11 +378,11 @@ namespace DirectoryMonitorService
         }
 
         /// <summary>
-        ///   Handles the Tick event of the System control.
+        ///   Handles the Tick event of the Resume control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="ElapsedEventArgs" /> instance containing the event data.</param>
-        private void OnSystemTimerElapsed(object sender, ElapsedEventArgs e)
+        private void OnResumeTimerElapsed(object sender, ElapsedEventArgs e)
         {
             if (!isDisposed && isPaused)
             {

@@ -27,7 +27,7 @@ namespace SyroNor.DirectoryMonitorService
 	public sealed class WindowsService : ServiceControl, ServiceSuspend, ServiceShutdown,
 		 ServiceCustomCommand, IDisposable
 	{
-		private readonly Timer _monitorResumeTimer = new Timer(MinutesBetweenResumeChecks);
+		private readonly Timer _availabilityTimer = new Timer(MillisecondsBetweenAvailabilityChecks);
 		private readonly Timer _checkResumeTimer = new Timer(MillisecondsBetweenResumeChecks);
 		private DateTime _lastCheckDateTime = DateTime.Now;
 		private byte _monitorResumeAttemptCount;
@@ -41,7 +41,7 @@ namespace SyroNor.DirectoryMonitorService
 		private EventsManager _eventsManager;
 		private MonitoringControlHost _monitoringControlHost;
 		private const byte MonitorResumeMaxAttempts = 6;
-		private const int MinutesBetweenResumeChecks = 30000;
+		private const int MillisecondsBetweenAvailabilityChecks = 30000;
 		private const int MillisecondsBetweenResumeChecks = 3500;
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace SyroNor.DirectoryMonitorService
 			_settings = settings;
 			AppDomain.CurrentDomain.UnhandledException += OnCurrentDomainUnhandledException;
 			TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
-			_monitorResumeTimer.Elapsed += OnCheckResumeTimerElapsed;
+			_availabilityTimer.Elapsed += OnAvailabilityTimerElapsed;
 			_checkResumeTimer.Elapsed += OnMonitorResumeTimerElapsed;
 		}
 
@@ -212,7 +212,7 @@ namespace SyroNor.DirectoryMonitorService
 										}
 									}
 
-									_monitorResumeTimer.Start();
+									_availabilityTimer.Start();
 								}
 								catch (Exception ex)
 								{
@@ -273,7 +273,7 @@ namespace SyroNor.DirectoryMonitorService
 					{
 						try
 						{
-							_monitorResumeTimer.Stop();
+							_availabilityTimer.Stop();
 
 							if (_monitorManager != null)
 							{
@@ -382,9 +382,9 @@ namespace SyroNor.DirectoryMonitorService
 			{
 				_isDisposed = true;
 
-				if (_monitorResumeTimer != null)
+				if (_availabilityTimer != null)
 				{
-					_monitorResumeTimer.Dispose();
+					_availabilityTimer.Dispose();
 				}
 
 				if (_checkResumeTimer != null)
@@ -440,7 +440,7 @@ namespace SyroNor.DirectoryMonitorService
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void OnCheckResumeTimerElapsed(object sender, ElapsedEventArgs e)
+		private void OnAvailabilityTimerElapsed(object sender, ElapsedEventArgs e)
 		{
 			if (!_isDisposed && _monitorManager != null)
 			{
@@ -461,13 +461,13 @@ namespace SyroNor.DirectoryMonitorService
 				if (_isPaused)
 				{
 					if (DateTime.Compare(_lastCheckDateTime,
-												DateTime.Now.AddMilliseconds(-MinutesBetweenResumeChecks)) <= 0)
+												DateTime.Now.AddMilliseconds(-MillisecondsBetweenAvailabilityChecks)) <= 0)
 					{
 						if (_monitorResumeAttemptCount >= MonitorResumeMaxAttempts)
 						{
 							Log.Warn(
 								"Monitors paused for more than '{0}' seconds.  Taking a BIG HAMMER action to force the monitors to restart.",
-								TimeSpan.FromMilliseconds(MinutesBetweenResumeChecks * (MonitorResumeMaxAttempts + 1)).TotalSeconds);
+								TimeSpan.FromMilliseconds(MillisecondsBetweenAvailabilityChecks * (MonitorResumeMaxAttempts + 1)).TotalSeconds);
 
 							Continue(null);
 						}
@@ -530,7 +530,7 @@ namespace SyroNor.DirectoryMonitorService
 
 				StartPlugins(forceLoadPlugins);
 
-				_monitorResumeTimer.Start();
+				_availabilityTimer.Start();
 				_monitoringControlHost.StartControlHost();
 			}
 		}

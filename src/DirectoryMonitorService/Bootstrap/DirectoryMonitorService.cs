@@ -108,7 +108,7 @@ namespace DirectoryMonitor.Bootstrap
         private string _processName; // the normalized instance name of this service
         private DateTime _lastProcessStartTime; // the last time the processed began that didn't exit, used for heartbeat determinations
         private byte _numOfSlowStarts; // the number of times the processor was detected to have been running slow and unresponsive
-        private bool _isStartInProgress; // set while the service is paused
+        private bool _isPaused; // set while the service is paused
         private bool _disposed; // deterministic for dispose
 
         #endregion
@@ -265,9 +265,9 @@ namespace DirectoryMonitor.Bootstrap
 
                     _numOfSlowStarts = 0;
 
-                    if (_isStartInProgress)
+                    if (_isPaused)
                     {
-                        _isStartInProgress = false;
+                        _isPaused = false;
 
                         Logger.Information(INFO_MSG_ABOUT_TO_CONTINUE, _hostSettings.DisplayName);
 
@@ -300,7 +300,7 @@ namespace DirectoryMonitor.Bootstrap
                             }
                             catch (Exception ex)
                             {
-                                _isStartInProgress = true;
+                                _isPaused = true;
 
                                 ExceptionHandler.Log(ex, Constants.ERR_MSG_CONTINUE_FAILED, _hostSettings.DisplayName);
 
@@ -314,7 +314,7 @@ namespace DirectoryMonitor.Bootstrap
                             if (null != hostControl)
                                 hostControl.Stop();
 
-                            _isStartInProgress = true;
+                            _isPaused = true;
 
                             return true;
                         }
@@ -335,9 +335,9 @@ namespace DirectoryMonitor.Bootstrap
                 if (!_disposed)
                     SetPathMonitoring(false);
 
-                if (!_disposed && !_isStartInProgress)
+                if (!_disposed && !_isPaused)
                 {
-                    _isStartInProgress = true;
+                    _isPaused = true;
 
                     Logger.Information(INFO_MSG_ABOUT_TO_PAUSE, _hostSettings.DisplayName);
 
@@ -370,7 +370,7 @@ namespace DirectoryMonitor.Bootstrap
                         }
                         catch (Exception ex)
                         {
-                            _isStartInProgress = false;
+                            _isPaused = false;
 
                             ExceptionHandler.Log(ex, Constants.ERR_MSG_PAUSE_FAILED, _hostSettings.DisplayName);
 
@@ -386,7 +386,7 @@ namespace DirectoryMonitor.Bootstrap
                         if (null != hostControl)
                             hostControl.Stop();
 
-                        _isStartInProgress = false;
+                        _isPaused = false;
 
                         return true;
                     }
@@ -412,7 +412,7 @@ namespace DirectoryMonitor.Bootstrap
 
                     case Constants.COMMAND_HEARTBEAT_CONTINUE_SPECIFIC_EXITING_PROCESS:
                         // pause when not already paused and restart the heartbeat counting
-                        if (!_isStartInProgress)
+                        if (!_isPaused)
                         {
                             Logger.Information(Constants.INFO_MSG_COMMAND_PAUSE_FOR_HEARTBEAT, _hostSettings.DisplayName);
 
@@ -568,7 +568,7 @@ namespace DirectoryMonitor.Bootstrap
         {
             if (!_disposed)
             {
-                if (_isStartInProgress)
+                if (_isPaused)
                 {
                     var lastProcessStartTime = _lastProcessStartTime;
                     var currentProcessStartTime = DateTime.Now;
@@ -681,7 +681,7 @@ namespace DirectoryMonitor.Bootstrap
         {
             if (!_disposed)
             {
-                if (!_isStartInProgress)
+                if (!_isPaused)
                 {
                     try
                     {
@@ -737,7 +737,7 @@ namespace DirectoryMonitor.Bootstrap
         /// </summary>
         private void OnPluginsChanged()
         {
-            CheckAndStartProcessing(!_disposed && !_isStartInProgress);
+            CheckAndStartProcessing(!_disposed && !_isPaused);
         }
 
         /// <summary>
