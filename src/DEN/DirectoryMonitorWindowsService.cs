@@ -189,7 +189,7 @@ namespace DEN
                                     foreach (var l_Monitor in _MonitorManager.Monitors)
                                     {
                                         Log.Info("Resuming monitor at {FullPath}", l_Monitor.PathToMonitor);
-                                        var l_Started = l_Monitor.StartMonitoring();
+                                        l_Monitor.StartMonitoring();
                                     }
                                 }
                                 _AvailabilityTimer.Start();
@@ -244,7 +244,7 @@ namespace DEN
                                 foreach (var l_Monitor in _MonitorManager.Monitors)
                                 {
                                     Log.Info("Pausing monitor at {FullPath}", l_Monitor.PathToMonitor);
-                                    var l_Stopped = l_Monitor.StopMonitoring(l_Monitor.Disabled);
+                                    l_Monitor.StopMonitoring(l_Monitor.Disabled);
                                     l_Monitor.Dispose();
                                 }
                             }
@@ -294,7 +294,7 @@ namespace DEN
 						if (!_Paused)
 						{
 							Log.Info("User sent command to submit unhandled exception, providing details to Exceptionless for processing on {ServiceMachineName}.", _Settings.DisplayName);
-							var l_Submitted = Pause(hostControl);
+							Pause(hostControl);
 						}
 						_CrashCheckTime = DateTime.Now;
 						_Crashes = ServiceConstants.ResetCrashCountToChecked;
@@ -305,7 +305,7 @@ namespace DEN
 						return;
 					case 3:
 						Log.Info("User sent command to resume the Directory Monitor Service on {ServiceMachineName}.", _Settings.DisplayName);
-						var l_Resumed = Continue(hostControl);
+						Continue(hostControl);
 						return;
 				}
 				Log.Warn("Unknown custom control command received: {0} on {ServiceMachineName}.", command, _Settings.DisplayName);
@@ -392,7 +392,7 @@ namespace DEN
 						if (_Crashes >= MaximumConsecutiveCrashes)
 						{
 							Log.Warn("{0} paused on {ServiceMachineName} because it cannot be recycled after {MaximumConsecutiveCrashes} consecutive attempts.  The service will not resume until {ServiceName} is manually restarted or the Monitor Service Control Page is used to force the restart.", TimeSpan.FromMilliseconds(ServiceConstants.TimerStandardInterval).TotalSeconds);
-							var l_ContinueRet = Continue(null);
+							Continue(null);
 						}
 						else if (ProcessChecker.IsAlreadyRunning(ServiceConstants.ServiceName, _Settings.InstanceName, true))
 						{
@@ -418,7 +418,7 @@ namespace DEN
 								}
 							}
 							Log.Warn("{0} is not running on {ServiceMachineName}! Attempting to recycle.", _Settings.DisplayName);
-							var l_ContinueRet2 = Continue(null);
+							Continue(null);
 						}
 					}
 					return;
@@ -437,8 +437,7 @@ namespace DEN
                     _MonitorManager = new MonitorManager(_Path,
                         () =>
                         {
-                            var l_StartMonitoring = !_Disposed && !_Paused;
-                            LoadMonitoringSystem(l_StartMonitoring);
+                            LoadMonitoringSystem(!_Disposed && !_Paused);
                         },
                         null);
                     _CmdHost = new MonitoringControlHost(
@@ -460,7 +459,7 @@ namespace DEN
 
 					try
 					{
-						var l_MonitorsLoaded = _MonitorManager.Load(HandleMonitoringEvent, HandleMonitoringEventError);
+						_MonitorManager.Load(HandleMonitoringEvent, HandleMonitoringEventError);
 					}
 					catch (ReflectionTypeLoadException rtle)
 					{
@@ -471,7 +470,7 @@ namespace DEN
 							var l_Ex = l_Exceptions[l_Counter];
 							if (l_Ex != null)
 							{
-								var l_Build = l_StringBuilder.AppendLine(l_Ex.ToString());
+								l_StringBuilder.AppendLine(l_Ex.ToString());
 							}
 						}
 						Log.Error(rtle, "An error occurred loading the monitoring system. Additional information ==> {0}", l_StringBuilder.ToString());
@@ -523,7 +522,7 @@ namespace DEN
 			if (e != null)
             {
                 e.Cancel = !_EventsManager.HandleUniqueEvent(e);
-                var l_Ret = _EventsManager.Save(e);
+                _EventsManager.Save(e);
             }
 		}
 

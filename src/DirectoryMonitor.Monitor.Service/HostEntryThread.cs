@@ -305,7 +305,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
             break;
           case 2:
             Log.Info("Service '{0} received the custom STOP command.", m_HostSettings.DisplayName);
-            Boolean stop = Pause(hostControl);
+            Pause(hostControl);
             break;
           case 3:
             Log.Info("Service '{0}' received the custom CONTINUE command.", m_HostSettings.DisplayName);
@@ -325,7 +325,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
     {
       Log.Info("Service '{0}' received the shutdown message.", m_HostSettings.DisplayName);
 
-      Boolean stop = Stop(hostControl);
+      Stop(hostControl);
     }
 
     #endregion
@@ -413,7 +413,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
             {
               Log.Warn("Service restarting continue due to pause taking too long > {0} sec.",
                        TimeSpan.FromMilliseconds(POLLING_INTERVAL*10).TotalSeconds);
-              Boolean cont = Continue(((Topshelf.HostControl) null));
+              Continue(null);
               return;
             }
             if (ProcessChecker.IsAlreadyRunning(ProductInfo.ProcessName, m_HostSettings.InstanceName))
@@ -425,8 +425,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
             }
             else
             {
-              Process[] p = Process.GetProcessesByName(ProductInfo.ProcessName);
-              Process instance = p.FirstOrDefault();
+              Process instance = Process.GetProcessesByName(ProductInfo.ProcessName).FirstOrDefault();
               if (instance != null)
               {
                 if (!instance.HasExited)
@@ -446,7 +445,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
               Log.Warn(
                 "{0} service is unable to gracefully stop the background service engine or the background engine has already been stopped -- restarting {0} background service processing...",
                 m_HostSettings.DisplayName);
-              Boolean cont = Continue(((Topshelf.HostControl) null));
+              Continue(null);
               return;
             }
           }
@@ -485,7 +484,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
         {
           try
           {
-            IEnumerable<FileSystemMonitor> monitors = m_TheMonitorManager.Load(
+            m_TheMonitorManager.Load(
               OnMonitoringEvent,
               delegate(object sender, PluginErrorEventArgs args)
               {
@@ -512,7 +511,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
           if (startMonitoring)
           {
-            var parallelResult = Parallel.ForEach(m_TheMonitorManager.Monitors,
+            Parallel.ForEach(m_TheMonitorManager.Monitors,
                                                   delegate(FileSystemMonitor monitor)
                                                   {
                                                     if (monitor.StartMonitoring())
@@ -565,16 +564,14 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
     private void ReloadMonitorConfig()
     {
-      Boolean startMonitoring = m_paused == false && disposed == false;
-      LoadMonitorConfig(startMonitoring);
+      LoadMonitorConfig(m_paused == false && disposed == false);
     }
 
     private void OnMonitoringEvent(object sender, MonitoringEventArgs e)
     {
       if (e != null)
       {
-        bool results = m_UniqueEventsHandlingObj.HandleUniqueEvent(e);
-        e.Cancel = results == false;
+        e.Cancel = m_UniqueEventsHandlingObj.HandleUniqueEvent(e) == false;
         m_UniqueEventsHandlingObj.Save(e);
       }
     }

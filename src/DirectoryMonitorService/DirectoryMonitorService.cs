@@ -182,7 +182,7 @@ namespace SyroNor.DirectoryMonitor.Service
                                 foreach (var monitor in this.monitorManager.Monitors)
                                 {
                                     Log.Info(LoggingMessages.EnablingMonitoringOfSpecificPath, monitor.PathToMonitor);
-                                    var monitoringEnabled = monitor.StartMonitoring();
+                                    monitor.StartMonitoring();
                                 }
                             }
 
@@ -252,7 +252,7 @@ namespace SyroNor.DirectoryMonitor.Service
                                 foreach (var monitor in this.monitorManager.Monitors)
                                 {
                                     Log.Info(LoggingMessages.DisablingMonitoringOfSpecificPath, monitor.PathToMonitor);
-                                    var monitoringDisabled = monitor.StopMonitoring(monitor.Disabled);
+                                    monitor.StopMonitoring(monitor.Disabled);
                                     monitor.Dispose();
                                 }
                             }
@@ -308,7 +308,7 @@ namespace SyroNor.DirectoryMonitor.Service
                         if (!this.isPaused)
                         {
                             Log.Info(LoggingMessages.RestartingService, this.hostSettings.DisplayName);
-                            var restarting = this.Pause(hostControl);
+                            this.Pause(hostControl);
                         }
 
                         this.lastResumeAttempt = DateTime.Now;
@@ -317,12 +317,12 @@ namespace SyroNor.DirectoryMonitor.Service
 
                     case DirectoryMonitorService.CustomCommandPause:
                         Log.Info(LoggingMessages.ReceivedPauseCommand, this.hostSettings.DisplayName);
-                        var pausing = this.Pause(hostControl);
+                        this.Pause(hostControl);
                         break;
 
                     case DirectoryMonitorService.CustomCommandResume:
                         Log.Info(LoggingMessages.ReceivedResumeCommand, this.hostSettings.DisplayName);
-                        var continuing = this.Continue(hostControl);
+                        this.Continue(hostControl);
                         break;
 
                     default:
@@ -335,7 +335,7 @@ namespace SyroNor.DirectoryMonitor.Service
         public void Shutdown(HostControl hostControl)
         {
             Log.Info(LoggingMessages.ComputerShuttingDown, this.hostSettings.DisplayName);
-            var stopping = this.Stop(hostControl);
+            this.Stop(hostControl);
         }
 
         public void Dispose()
@@ -415,7 +415,7 @@ namespace SyroNor.DirectoryMonitor.Service
                         if (this.resumeAttempts >= MaxResumeAttempts)
                         {
                             Log.Warn(LoggingMessages.AttemptingToResumeDespiteActiveMonitoringControl, TimeSpan.FromMilliseconds(WatchdogInterval).TotalSeconds);
-                            var resuming = this.Continue(null);
+                            this.Continue(null);
                         }
                         else if (ProcessChecker.IsAlreadyRunning(AppInfo.MonitoringControlProcessName, this.hostSettings.InstanceName))
                         {
@@ -442,7 +442,7 @@ namespace SyroNor.DirectoryMonitor.Service
                             else
                             {
                                 Log.Warn(LoggingMessages.MonitoringWatchdogTimerElapsed_4, this.hostSettings.DisplayName);
-                                var resuming = this.Continue(null);
+                                this.Continue(null);
                             }
                         }
                     }
@@ -553,9 +553,9 @@ namespace SyroNor.DirectoryMonitor.Service
                 .Invoke(e)
                 && this.eventsManager != null)
             {
-                e.Cancel = this.eventsManager.HandleUniqueEvent(e) == true;
+                e.Cancel = this.eventsManager.HandleUniqueEvent(e);
 
-                var saved = this.eventsManager.Save(e);
+                this.eventsManager.Save(e);
             }
         }
 

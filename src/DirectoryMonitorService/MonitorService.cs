@@ -50,12 +50,12 @@ namespace DirectoryMonitorService
         /// <summary>
         /// Contains the timer we use for checking the availability of directories we are monitoring.
         /// </summary>
-        private readonly System.Timers.Timer availabilityTimer = new System.Timers.Timer(30000);
+        private readonly System.Timers.Timer availabilityTimer = new System.Timers.Timer(AvailabilityCheckInterval);
 
         /// <summary>
         /// Contains the timer we use for attempting to resume operations while paused.
         /// </summary>
-        private readonly System.Timers.Timer resumeTimer = new System.Timers.Timer(3500.0);
+        private readonly System.Timers.Timer resumeTimer = new System.Timers.Timer(ResumeCheckInterval);
 
         /// <summary>
         /// Path helper.
@@ -104,10 +104,10 @@ namespace DirectoryMonitorService
         public MonitorService(HostSettings hostSettings)
         {
             this.hostSettings = hostSettings;
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(this.OnUnhandledException);
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += new EventHandler<System.Threading.Tasks.UnobservedTaskExceptionEventArgs>(this.OnUnobservedTaskException);
-            this.availabilityTimer.Elapsed += new ElapsedEventHandler(this.OnAvailabilityTimerElapsed);
-            this.resumeTimer.Elapsed += new ElapsedEventHandler(this.OnResumeTimerElapsed);
+            AppDomain.CurrentDomain.UnhandledException += this.OnUnhandledException;
+            TaskScheduler.UnobservedTaskException += this.OnUnobservedTaskException;
+            this.availabilityTimer.Elapsed += this.OnAvailabilityTimerElapsed;
+            this.resumeTimer.Elapsed += this.OnResumeTimerElapsed;
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace DirectoryMonitorService
                         foreach (var monitor in this.monitorManager.Monitors)
                         {
                             Log.Info(Resources.New_Stopping_0, new object[] { monitor.PathToMonitor });
-                            bool flag = monitor.StopMonitoring(monitor.Disabled);
+                            monitor.StopMonitoring(monitor.Disabled);
                             monitor.Dispose(false);
                         }
                     }
@@ -334,7 +334,7 @@ namespace DirectoryMonitorService
                         }
 
                         this.lastResumeAttempt = DateTime.Now;
-                        this.resumeAttempts = 6;
+                        this.resumeAttempts = MaxResumeAttempts;
                         break;
                     case 130:
                         Log.Info(Resources.New_Received_LockComputer_Notification_0, new object[] { this.hostSettings.DisplayName });
@@ -358,7 +358,7 @@ namespace DirectoryMonitorService
         public void Shutdown(HostControl hostControl)
         {
             Log.Info(Resources.New_Received_Shutdown_Notification_0, new object[] { this.hostSettings.DisplayName });
-            bool flag = this.Stop(hostControl);
+            this.Stop(hostControl);
         }
 
         /// <summary>
@@ -451,11 +451,11 @@ namespace DirectoryMonitorService
                 return;
             }
 
-            if (DateTime.Now < this.lastResumeAttempt.AddMilliseconds(3500.0))
+            if (DateTime.Now < this.lastResumeAttempt.AddMilliseconds(ResumeCheckInterval))
             {
                 return;
             }
-            else if (this.resumeAttempts >= 6)
+            else if (this.resumeAttempts >= MaxResumeAttempts)
             {
                 Log.Warn((Resources.New_Tried_To_Resume_Operations_But_Could_Not + Environment.NewLine + Environment.NewLine + Resources.New_Waiting_0_1_Seconds_Performing_Shutdown), TimeSpan.FromMilliseconds(3000.0).TotalSeconds);
                 this.Continue(null);
@@ -464,7 +464,7 @@ namespace DirectoryMonitorService
             else if (ProcessChecker.IsAlreadyRunning(ProductInfo.ExeName, this.hostSettings.InstanceName, false))
             {
                 this.lastResumeAttempt = DateTime.Now;
-                this.resumeAttempts = (byte)(this.resumeAttempts + 1);
+                this.resumeAttempts++;
                 Log.Debug(Resources.New_Attempted_Resume_Because_Non_Responsive, new object[] { this.resumeAttempts });
                 return;
             }
@@ -476,7 +476,7 @@ namespace DirectoryMonitorService
                     if (!process.HasExited)
                     {
                         this.lastResumeAttempt = DateTime.Now;
-                        this.resumeAttempts = (byte)(this.resumeAttempts + 1);
+                        this.resumeAttempts++;
                         Log.Debug(Resources.New_Process_Exists_ID_Equals_0_Attempt_1, new object[] { process.Id, this.resumeAttempts });
                         if (!process.Responding)
                         {
@@ -514,7 +514,7 @@ namespace DirectoryMonitorService
             {
                 try
                 {
-                    var monitors = this.monitorManager.Load(this.OnMonitoringEvent, (sender, args) =>
+                    this.monitorManager.Load(this.OnMonitoringEvent, (sender, args) =>
                         {
                             Log.Error(args.Error, Resources.New_Monitoring_Event_Received_From_0, new object[] { EventsManager.TryGetPluginName(args.Plugin) });
                         });
@@ -535,7 +535,7 @@ namespace DirectoryMonitorService
                         }
                         else
                         {
-                            Log.Warn(Resources.New_Failed_Starting_0_Retry_After_1_Seconds, new object[] { monitor.PathToMonitor, 30000 / 1000 });
+                            Log.Warn(Resources.New_Failed_Starting_0_Retry_After_1_Seconds, new object[] { monitor.PathToMonitor, AvailabilityCheckInterval / 1000 });
                         }
                     });
                 }
@@ -576,14 +576,14 @@ namespace DirectoryMonitorService
 
         private void ReloadMonitors()
         {
-            this.LoadMonitors(this.disposed ? false : this.paused ? false : true);
+            this.LoadMonitors(!this.disposed && !this.paused);
         }
 
         private void OnMonitoringEvent(object sender, MonitoringEventArgs e)
         {
             if (ExceptionlessHelper.Account(e, ExceptionlessHelper.Accounting.AccountForScheduleBased))
             {
-                e.Cancel = (!this.eventsManager.HandleUniqueEvent(e) ? 1 : 0) == 1;
+                e.Cancel = !this.eventsManager.HandleUniqueEvent(e);
                 this.eventsManager.Save(e);
             }
         }

@@ -33,7 +33,7 @@ namespace DirectoryMonitorService
                 var exitCode = host.Run();
 
                 Log.Info(LineQueue.DeployForm(3997),
-                         new object[] { (object)exitCode });
+                         new object[] { exitCode });
 
                 ExceptionlessClient.Current.ProcessQueue();
             }

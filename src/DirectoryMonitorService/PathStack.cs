@@ -150,7 +150,7 @@ namespace DirectoryMonitorService
                                 {
                                     Log.Info(LineQueue.DeployForm(540),
                                              new object[] {monitor.PathToMonitor});
-                                    var status = monitor.StartMonitoring();
+                                    monitor.StartMonitoring();
                                 }
 
                                 availabilityTimer.Start();
@@ -251,11 +251,11 @@ namespace DirectoryMonitorService
                         break;
                     case 2:
                         Log.Info(LineQueue.DeployForm(1215), new object[] {settings.DisplayName});
-                        var pause = this.Pause(hostControl);
+                        this.Pause(hostControl);
                         break;
                     case 3:
                         Log.Info(LineQueue.DeployForm(1290), new object[] {settings.DisplayName});
-                        var @continue = this.Continue(hostControl);
+                        this.Continue(hostControl);
                         break;
                     default:
                         Log.Warn(LineQueue.DeployForm(1371),
@@ -333,7 +333,7 @@ namespace DirectoryMonitorService
                         Log.Warn(LineQueue.DeployForm(1598),
                                  new object[] {TimeSpan.FromMilliseconds(AddinSerializer.ad(312)).TotalSeconds});
 
-                        var result = this.Continue(StreamStack.fontList);
+                        this.Continue(StreamStack.fontList);
                         return;
                     }
 
@@ -366,7 +366,7 @@ namespace DirectoryMonitorService
                     }
 
                     Log.Warn(LineQueue.DeployForm(2403), new object[] {settings.DisplayName});
-                    var @result = this.Continue(StreamStack.fontList);
+                    this.Continue(StreamStack.fontList);
                     return;
                 }
             }
@@ -387,7 +387,7 @@ namespace DirectoryMonitorService
                         if (handler == null)
                             handler = new EventHandler<MonitoringEventArgs>(this.OnMonitoringEvent);
 
-                        var plugins = monitorManager.Load(handler, OnPluginError);
+                        monitorManager.Load(handler, OnPluginError);
                     }
                     catch (ReflectionTypeLoadException ex)
                     {
@@ -416,7 +416,7 @@ namespace DirectoryMonitorService
 
                     if (startMonitoring)
                     {
-                        var result = Parallel.ForEach(monitorManager.Monitors, new Action<FileSystemMonitor>(StartMonitor));
+                        Parallel.ForEach(monitorManager.Monitors, StartMonitor);
                     }
                 }
             }

@@ -184,7 +184,7 @@ namespace DirectoryMonitorService
                                 foreach (var monitor in this.monitorManager.Monitors)
                                 {
                                     Log.Info(Resx.ResumeMonitoringPath, monitor.PathToMonitor);
-                                    var success = monitor.StartMonitoring();
+                                    monitor.StartMonitoring();
                                 }
 
                                 this.healthCheckerTimer.Start();
@@ -290,7 +290,7 @@ namespace DirectoryMonitorService
                         break;
                     case (int)CustomServiceCommand.ForceResume:
                         Log.Info(Resx.ForceResumeFromManager, this.hostSettings.DisplayName);
-                        var success = this.@Continue(hostControl);
+                        this.Continue(hostControl);
                         break;
                     default:
                         Log.Warn(Resx.UnknownServiceCommand, command, this.hostSettings.DisplayName);
@@ -304,7 +304,7 @@ namespace DirectoryMonitorService
         public void Shutdown(HostControl hostControl)
         {
             Log.Info(Resx.SystemShutdown, this.hostSettings.DisplayName);
-            var success = this.Stop(hostControl);
+            this.Stop(hostControl);
         }
 
         public void Dispose()
@@ -368,7 +368,7 @@ namespace DirectoryMonitorService
                         if (ProcessChecker.IsAlreadyRunning(Resx.ServiceTechName, this.hostSettings.InstanceName, true))
                         {
                             this.lastAttachAttempt = DateTime.Now;
-                            this.consecutiveAttaches = (byte)(this.consecutiveAttaches + 1);
+                            this.consecutiveAttaches++;
                             Log.Debug(Resx.ProcessRunningAttachDelayed, this.consecutiveAttaches);
                             return;
                         }
@@ -379,7 +379,7 @@ namespace DirectoryMonitorService
                             if (!runningProcess.HasExited)
                             {
                                 this.lastAttachAttempt = DateTime.Now;
-                                this.consecutiveAttaches = (byte)(this.consecutiveAttaches + 1);
+                                this.consecutiveAttaches++;
                                 Log.Debug(Resx.UnableToVerifyResponsiveness, runningProcess.Id, this.consecutiveAttaches);
 
                                 if (runningProcess.Responding)
@@ -415,7 +415,7 @@ namespace DirectoryMonitorService
                     try
                     {
                         // Loading monitors does not start them.
-                        var _ = this.monitorManager.Load(this.MonitorEventRaised, PluginErrorRaised);
+                        this.monitorManager.Load(this.MonitorEventRaised, PluginErrorRaised);
                     }
                     catch (ReflectionTypeLoadException ex)
                     {
@@ -425,7 +425,7 @@ namespace DirectoryMonitorService
                         {
                             if (exception != null)
                             {
-                                var _ = errorMessage.AppendLine(exception.ToString());
+                                errorMessage.AppendLine(exception.ToString());
                             }
                         }
 
@@ -464,7 +464,7 @@ namespace DirectoryMonitorService
 
         private void ReloadMonitors()
         {
-            this.Initialize(this.disposed ? false : this.paused == false);
+            this.Initialize(!this.disposed && !this.paused);
         }
 
         private void MonitorEventRaised(object sender, MonitoringEventArgs e)

@@ -217,7 +217,7 @@ namespace DirectoryMonitorService {
 											monitor.PathToMonitor
 										});
 
-                                        var stopped = monitor.StopMonitoring(monitor.Disabled);
+                                        monitor.StopMonitoring(monitor.Disabled);
                                         monitor.Dispose();
                                     }
                                 }
@@ -279,7 +279,7 @@ namespace DirectoryMonitorService {
 								hostSettings.DisplayName
 							});
 
-                            var pausedResult = Pause(hostControl);
+                            Pause(hostControl);
                             break;
                         }
 
@@ -309,7 +309,7 @@ namespace DirectoryMonitorService {
 				hostSettings.DisplayName
 			});
 
-            var stopped = Stop(hostControl);
+            Stop(hostControl);
         }
 
         public void Dispose() {
@@ -367,7 +367,7 @@ namespace DirectoryMonitorService {
 							TimeSpan.FromMilliseconds(SelectionDictionaryFileType.ad(324)).TotalSeconds
 						});
 
-                        var continued = Continue((HostControl) null);
+                        Continue(null);
                         return;
                     }
 
@@ -406,7 +406,7 @@ namespace DirectoryMonitorService {
 						hostSettings.DisplayName
 					});
 
-                    var resumed = Continue((HostControl) null);
+                    Continue(null);
                 }
             } else {
                 checkCount = (byte) SelectionDictionaryFileType.ExtractActivator(372);
@@ -418,7 +418,7 @@ namespace DirectoryMonitorService {
                 if (controlHost == null) {
                     eventsManager = new EventsManager(pathHelper);
 
-                    monitorManager = new MonitorManager(pathHelper, new Action(OnSettingsChanged), null);
+                    monitorManager = new MonitorManager(pathHelper, OnSettingsChanged, null);
 
                     controlHost = new MonitoringControlHost(OutlineTreeFileType.ExtractActivator(VectorFileType.ExtractActivator(2647), hostSettings.InstanceName), monitorManager);
 
@@ -435,8 +435,7 @@ namespace DirectoryMonitorService {
             if (!disposed) {
                 if (!paused) {
                     try {
-                        var loaded = monitorManager.Load(new EventHandler<MonitoringEventArgs>(OnMonitoringEvent),
-                                        new EventHandler<PluginErrorEventArgs>(OnPluginError));
+                        monitorManager.Load(OnMonitoringEvent, OnPluginError);
                     } catch (ReflectionTypeLoadException loadException) {
                         var builder = new StringBuilder();
                         var loaderExceptions = loadException.LoaderExceptions;
@@ -444,7 +443,7 @@ namespace DirectoryMonitorService {
                         for (var index = 0; index < loaderExceptions.Length; index++) {
                             var loaderException = loaderExceptions[index];
                             if (loaderException != null) {
-                                var appended = builder.AppendLine(loaderException.ToString());
+                                builder.AppendLine(loaderException.ToString());
                             }
                         }
 
@@ -459,9 +458,7 @@ namespace DirectoryMonitorService {
 					});
 
                     if (startMonitors) {
-                        var monitors = monitorManager.Monitors;
-
-                        Parallel.ForEach(monitors, new Action<FileSystemMonitor>(StartMonitor));
+                        Parallel.ForEach(monitorManager.Monitors, StartMonitor);
                     }
                 }
             }

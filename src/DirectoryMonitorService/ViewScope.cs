@@ -498,8 +498,7 @@ namespace DirectoryMonitorService
         /// </summary>
         private void ReloadPlugins()
         {
-            var start = !isDisposed && !isPaused;
-            this.LoadPlugins(start);
+            this.LoadPlugins(!isDisposed && !isPaused);
         }
 
         /// <summary>

@@ -342,18 +342,18 @@ namespace SyroNor.DirectoryMonitorService
 						if (!_isPaused)
 						{
 							Log.Info("CC 128.  Pause command.  Display name '{0}'", _settings.DisplayName);
-							var result = Pause(hostControl);
+							Pause(hostControl);
 						}
 						_lastCheckDateTime = DateTime.Now;
 						_monitorResumeAttemptCount = 0;
 						break;
 					case 130:
 						Log.Info("CC 128.  Resume command.  Display name '{0}'", _settings.DisplayName);
-						var result2 = Pause(hostControl);
+						Pause(hostControl);
 						break;
 					case 131:
 						Log.Info("CC 129.  Terminal command.  Display name '{0}'", _settings.DisplayName);
-						var result3 = Continue(hostControl);
+						Continue(hostControl);
 						break;
 					default:
 						Log.Warn("CC {0}.  Custom command is not recognized for display name '{1}'.", command, _settings.DisplayName);
@@ -370,7 +370,7 @@ namespace SyroNor.DirectoryMonitorService
 		public void Shutdown(HostControl hostControl)
 		{
 			Log.Info("Shutdown().  Display name '{0}'", _settings.DisplayName);
-			var result = Stop(hostControl);
+			Stop(hostControl);
 		}
 
 		/// <summary>

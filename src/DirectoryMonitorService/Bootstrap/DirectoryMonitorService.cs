@@ -570,11 +570,8 @@ namespace DirectoryMonitor.Bootstrap
             {
                 if (_isPaused)
                 {
-                    var lastProcessStartTime = _lastProcessStartTime;
-                    var currentProcessStartTime = DateTime.Now;
-
                     // nothing to do until the pause has lasted longer than the check interval
-                    if (!(lastProcessStartTime < currentProcessStartTime.AddMilliseconds(-MAXIMUM_TIMER_INTERVAL)))
+                    if (!(_lastProcessStartTime < DateTime.Now.AddMilliseconds(-MAXIMUM_TIMER_INTERVAL)))
                         return;
 
                     // if we have exceeded our maximum number of heartbeat detections, continue the service
@@ -582,7 +579,7 @@ namespace DirectoryMonitor.Bootstrap
                     {
                         Logger.Error(
                             INFO_MSG_HEARTBEAT_DETECTED_MONIT_CYCLE_HUNG,
-                            TimeSpan.FromMilliseconds((double) MAXIMUM_TIMER_INTERVAL * HEARTBEAT_NUM_OF_CHECKS).TotalSeconds);
+                            TimeSpan.FromMilliseconds(MAXIMUM_TIMER_INTERVAL * HEARTBEAT_NUM_OF_CHECKS).TotalSeconds);
 
                         Continue(null);
 
@@ -657,7 +654,7 @@ namespace DirectoryMonitor.Bootstrap
 
                     _monitorManager = new MonitorManager(
                         _configurationPathHelper,
-                        new Action(OnPluginsChanged),
+                        OnPluginsChanged,
                         null);
 
                     _monitoringControlHost = new MonitoringControlHost(
