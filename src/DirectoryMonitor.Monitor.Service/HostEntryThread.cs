@@ -77,7 +77,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
                is_test_mode ? "Enabled" : string.Empty);
 
       m_PathHelper = new PathHelper(m_HostSettings.InstanceName);
-      SyroNor.Utility.ProxyConfig.Load(m_PathHelper.ProxySettingsFile);
+      ProxyConfig.Load(m_PathHelper.ProxySettingsFile);
 
       if (IdentityHelper.SecureLicenseExists(PathHelper.UnlockKeysFile))
       {
@@ -174,7 +174,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
             Log.Info("Service '{0}', attempting to RESUME...", m_HostSettings.DisplayName);
 
             //IMPORTANT: This has to be done again in case of we changes to the plugin list.
-            SyroNor.Utility.ProxyConfig.Load(m_PathHelper.ProxySettingsFile);
+            ProxyConfig.Load(m_PathHelper.ProxySettingsFile);
 
             if (IdentityHelper.SecureLicenseExists(PathHelper.UnlockKeysFile))
             {

@@ -54,18 +54,18 @@ namespace DirectoryMonitorService
 
         private static void InitializeConfigurator(HostConfigurator configurator)
         {
-            _ = configurator.Service<PluginService>(settings => new PluginService(settings));
+            configurator.Service<PluginService>(settings => new PluginService(settings));
             configurator.SetDisplayName(Resx.ServiceName);
             configurator.SetServiceName(Resx.ServiceTechName);
             configurator.SetDescription(((AssemblyDescriptionAttribute)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0]).Description);
-            _ = configurator.StartAutomatically();
+            configurator.StartAutomatically();
             configurator.EnablePauseAndContinue();
             configurator.EnableShutdown();
 
-            _ = configurator.EnableServiceRecovery(c =>
+            configurator.EnableServiceRecovery(c =>
                 {
-                    _ = c.RestartService(1);
-                    _ = c.SetResetPeriod(1);
+                    c.RestartService(1);
+                    c.SetResetPeriod(1);
                 });
         }
     }

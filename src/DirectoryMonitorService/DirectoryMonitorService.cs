@@ -559,7 +559,7 @@ namespace SyroNor.DirectoryMonitor.Service
             }
         }
 
-        private static void OnPluginLoadError(object sender, SyroNor.Core.Plugin.PluginErrorEventArgs args)
+        private static void OnPluginLoadError(object sender, PluginErrorEventArgs args)
         {
             Log.Error(args.Error, LoggingMessages.UnableToLoadPlugin);
         }

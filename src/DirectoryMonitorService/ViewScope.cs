@@ -441,7 +441,7 @@ namespace DirectoryMonitorService
                 {
                     monitorManager.Load(this.OnMonitoring, OnPluginError);
                 }
-                catch (System.Reflection.ReflectionTypeLoadException exception)
+                catch (ReflectionTypeLoadException exception)
                 {
                     var loaderExceptions = new System.Text.StringBuilder();
                     foreach (var item in exception.LoaderExceptions)
@@ -459,7 +459,7 @@ namespace DirectoryMonitorService
 
                 if (start)
                 {
-                    System.Threading.Tasks.Parallel.ForEach(monitorManager.Monitors, StartMonitor);
+                    Parallel.ForEach(monitorManager.Monitors, StartMonitor);
                 }
             }
         }
@@ -478,7 +478,7 @@ namespace DirectoryMonitorService
                 Log.Error("Directory Monitor, unhandled exception is terminating Directory Monitor");
             }
 
-            ExceptionlessHelper.SubmitError(Assembly.GetEntryAssembly().GetName().Version.ToString(), ActivityContext.FindConfig(PathHelper.UnlockKeysFile), string.Concat("Directory Monitor has encountered an error", e.IsTerminating ? " and is terminating!" : string.Empty), e.ExceptionObject as System.Exception);
+            ExceptionlessHelper.SubmitError(Assembly.GetEntryAssembly().GetName().Version.ToString(), ActivityContext.FindConfig(PathHelper.UnlockKeysFile), string.Concat("Directory Monitor has encountered an error", e.IsTerminating ? " and is terminating!" : string.Empty), e.ExceptionObject as Exception);
         }
 
         /// <summary>

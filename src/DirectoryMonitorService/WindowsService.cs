@@ -563,7 +563,7 @@ namespace SyroNor.DirectoryMonitorService
 
 				if (forceLoadPlugins)
 				{
-					System.Threading.Tasks.Parallel.ForEach(_monitorManager.Monitors, monitor =>
+					Parallel.ForEach(_monitorManager.Monitors, monitor =>
 					{
 						if (monitor.StartMonitoring())
 						{

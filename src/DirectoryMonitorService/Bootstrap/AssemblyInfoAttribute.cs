@@ -2,7 +2,7 @@ using System;
 
 namespace DirectoryMonitor.Bootstrap
 {
-internal class AssemblyInfoAttribute : global::System.Attribute
+internal class AssemblyInfoAttribute : Attribute
 {
 	public AssemblyInfoAttribute(string str)
 	{

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace DirectoryMonitor.Bootstrap
 {
@@ -6,92 +7,92 @@ internal sealed class WinTrustNative
 {
 	public const string GenericVerifyActionGuid = "{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}";
 
-	[global::System.Runtime.InteropServices.DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
-	private static extern global::DirectoryMonitor.Bootstrap.WinTrustNative.TrustResult WinVerifyTrust([global::System.Runtime.InteropServices.In] global::System.IntPtr windowHandle, [global::System.Runtime.InteropServices.In] [global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPStruct)] global::System.Guid actionId, [global::System.Runtime.InteropServices.In] global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData data);
+	[DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode, ExactSpelling = true)]
+	private static extern TrustResult WinVerifyTrust([In] IntPtr windowHandle, [In] [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, [In] WinTrustData data);
 
-	public static readonly global::System.IntPtr InvalidHandleValue = new global::System.IntPtr(IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(0));
+	public static readonly IntPtr InvalidHandleValue = new IntPtr(IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(0));
 
-	public static global::DirectoryMonitor.Bootstrap.WinTrustNative.TrustResult VerifyFileTrust(string filePath)
+	public static TrustResult VerifyFileTrust(string filePath)
 	{
 		return EmptyMarker.Default(filePath);
 	}
 
-	[global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 	private sealed class WinTrustData
 	{
 		public WinTrustData(string filePath)
 		{
-			this.structSize = (uint)global::System.Runtime.InteropServices.Marshal.SizeOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData));
-			this.policyCallbackData = global::System.IntPtr.Zero;
-			this.sipClientData = global::System.IntPtr.Zero;
-			this.uiChoice = (global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustUIChoice)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(628);
-			this.unionChoice = (global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustChoice)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(632);
-			this.stateData = global::System.IntPtr.Zero;
-			this.provFlags = (global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustDataFlags)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(636);
-			if (global::System.Environment.OSVersion.Version.Major > IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(640) || (global::System.Environment.OSVersion.Version.Major == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(644) && global::System.Environment.OSVersion.Version.Minor > IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(648)) || (global::System.Environment.OSVersion.Version.Major == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(652) && global::System.Environment.OSVersion.Version.Minor == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(656) && !string.IsNullOrEmpty(global::System.Environment.OSVersion.ServicePack)))
+			this.structSize = (uint)Marshal.SizeOf(typeof(WinTrustData));
+			this.policyCallbackData = IntPtr.Zero;
+			this.sipClientData = IntPtr.Zero;
+			this.uiChoice = (WinTrustUIChoice)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(628);
+			this.unionChoice = (WinTrustChoice)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(632);
+			this.stateData = IntPtr.Zero;
+			this.provFlags = (WinTrustDataFlags)IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(636);
+			if (Environment.OSVersion.Version.Major > IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(640) || (Environment.OSVersion.Version.Major == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(644) && Environment.OSVersion.Version.Minor > IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(648)) || (Environment.OSVersion.Version.Major == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(652) && Environment.OSVersion.Version.Minor == IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(656) && !string.IsNullOrEmpty(Environment.OSVersion.ServicePack)))
 			{
-				this.provFlags = (global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustDataFlags)((int)this.provFlags | IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(660));
+				this.provFlags = (WinTrustDataFlags)((int)this.provFlags | IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(660));
 			}
-			global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo fileInfo = new global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo(filePath);
-			this.fileInfoPtr = global::System.Runtime.InteropServices.Marshal.AllocCoTaskMem(global::System.Runtime.InteropServices.Marshal.SizeOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo)));
-			global::System.Runtime.InteropServices.Marshal.StructureToPtr(fileInfo, this.fileInfoPtr, IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(664) != 0);
-			global::System.GC.SuppressFinalize(fileInfo);
+			WinTrustFileInfo fileInfo = new WinTrustFileInfo(filePath);
+			this.fileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+			Marshal.StructureToPtr(fileInfo, this.fileInfoPtr, IntConstants.c5ad213fb3bbdfabda989b5ca942ca41c(664) != 0);
+			GC.SuppressFinalize(fileInfo);
 		}
 
 		~WinTrustData()
 		{
-			global::System.Runtime.InteropServices.Marshal.FreeCoTaskMem(global::System.Runtime.InteropServices.Marshal.ReadIntPtr(this.fileInfoPtr, global::System.Runtime.InteropServices.Marshal.OffsetOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo), "filePathPtr").ToInt32()));
-			global::System.Runtime.InteropServices.Marshal.FreeCoTaskMem(this.fileInfoPtr);
+			Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(this.fileInfoPtr, Marshal.OffsetOf(typeof(WinTrustFileInfo), "filePathPtr").ToInt32()));
+			Marshal.FreeCoTaskMem(this.fileInfoPtr);
 		}
 
 		private uint structSize;
 
-		private global::System.IntPtr policyCallbackData;
+		private IntPtr policyCallbackData;
 
-		private global::System.IntPtr sipClientData;
+		private IntPtr sipClientData;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustUIChoice uiChoice;
+		private WinTrustUIChoice uiChoice;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.RevocationChecks revocationChecks;
+		private RevocationChecks revocationChecks;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustChoice unionChoice;
+		private WinTrustChoice unionChoice;
 
-		private global::System.IntPtr fileInfoPtr;
+		private IntPtr fileInfoPtr;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustStateAction stateAction;
+		private WinTrustStateAction stateAction;
 
-		private global::System.IntPtr stateData;
+		private IntPtr stateData;
 
 		private string urlReference;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustDataFlags provFlags;
+		private WinTrustDataFlags provFlags;
 
-		private global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustUIContext uiContext;
+		private WinTrustUIContext uiContext;
 
-		[global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 		private sealed class WinTrustFileInfo
 		{
 			public WinTrustFileInfo(string filePath)
 			{
-				this.filePathPtr = global::System.Runtime.InteropServices.Marshal.StringToCoTaskMemAuto(filePath);
+				this.filePathPtr = Marshal.StringToCoTaskMemAuto(filePath);
 			}
 
 			~WinTrustFileInfo()
 			{
-				global::System.Runtime.InteropServices.Marshal.FreeCoTaskMem(this.filePathPtr);
+				Marshal.FreeCoTaskMem(this.filePathPtr);
 			}
 
-			private uint structSize = (uint)global::System.Runtime.InteropServices.Marshal.SizeOf(typeof(global::DirectoryMonitor.Bootstrap.WinTrustNative.WinTrustData.WinTrustFileInfo));
+			private uint structSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
 
-			private global::System.IntPtr filePathPtr;
+			private IntPtr filePathPtr;
 
-			private global::System.IntPtr fileHandle = global::System.IntPtr.Zero;
+			private IntPtr fileHandle = IntPtr.Zero;
 
-			private global::System.IntPtr knownSubject = global::System.IntPtr.Zero;
+			private IntPtr knownSubject = IntPtr.Zero;
 		}
 	}
 
-	[global::System.Flags]
+	[Flags]
 	private enum WinTrustDataFlags : uint
 	{
 		UseIe4Trust = 1u,
