@@ -40,10 +40,10 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
       IdentityHelper.GetSecureLicenseUserName(PathHelper.UnlockKeysFile);
 
-      var hostConfig = HostFactory.New(hostOptionsConfig =>
+      var host = HostFactory.New(hostOptionsConfig =>
         {
           hostOptionsConfig.Service<HostEntryThread>(
-            configureService => { return new HostEntryThread(configureService); });
+            hostSettings => { return new HostEntryThread(hostSettings); });
           hostOptionsConfig.SetDisplayName(ProductInfo.ProductName);
           hostOptionsConfig.SetServiceName(ProductInfo.ProcessName);
           hostOptionsConfig.SetDescription(
@@ -66,9 +66,9 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
       try
       {
-        var hostConfigResult = hostConfig.Run();
+        var exitCode = host.Run();
 
-        Log.Info("Service result returned {0}", hostConfigResult);
+        Log.Info("Service result returned {0}", exitCode);
 
         ExceptionlessClient.Default.ProcessQueue();
       }

@@ -54,19 +54,19 @@ namespace SyroNor.DirectoryMonitor.Service
 
             LicenseHelper.GetLicenseIdentifier(PathHelper.UnlockKeysFile);
 
-            hostConfigurationAction = host =>
+            hostConfigurationAction = configurator =>
                 {
-                    host.Service<DirectoryMonitorWindowsService>(hostSetterFunction);
+                    configurator.Service<DirectoryMonitorWindowsService>(hostSetterFunction);
 
-                    host.SetDisplayName(ProductInfo.ProductName);
-                    host.SetServiceName("DirectoryMonitorService");
-                    host.SetDescription(((ProductInfo)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(ProductInfo), true)[0]).Description);
+                    configurator.SetDisplayName(ProductInfo.ProductName);
+                    configurator.SetServiceName("DirectoryMonitorService");
+                    configurator.SetDescription(((ProductInfo)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(ProductInfo), true)[0]).Description);
 
-                    host.StartAutomatically();
-                    host.EnablePauseAndContinue();
-                    host.EnableShutdown();
+                    configurator.StartAutomatically();
+                    configurator.EnablePauseAndContinue();
+                    configurator.EnableShutdown();
 
-                    host.EnableServiceRecovery(restartServiceAction);
+                    configurator.EnableServiceRecovery(restartServiceAction);
                 };
 
             hostSetterFunction = hostSettings => new DirectoryMonitorWindowsService(hostSettings);
@@ -81,10 +81,10 @@ namespace SyroNor.DirectoryMonitor.Service
                 recoveryConfigurator.SetResetPeriod(2);
             };
             
-            var rc = HostFactory.New(hostConfigurationAction);
+            var host = HostFactory.New(hostConfigurationAction);
             try
             {
-                var exitCode = rc.Run();
+                var exitCode = host.Run();
                 Log.Info("{ServiceMain} - Service has exited with code {0}", exitCode);
 
                 ExceptionlessClient.Default.ProcessQueue();

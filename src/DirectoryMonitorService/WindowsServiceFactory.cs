@@ -42,7 +42,7 @@ namespace SyroNor.DirectoryMonitorService
 
 			CoreAssembly.ContainsGeneratedKeys(PathHelper.UnlockKeysFile);
 
-			var rc =
+			var host =
 				 HostFactory.New(
 					  x =>
 							{
@@ -63,7 +63,7 @@ namespace SyroNor.DirectoryMonitorService
 
 			try
 			{
-				var exitCode = rc.Run();
+				var exitCode = host.Run();
 				Log.Info("Host run value: {0}.  The service has exited.", exitCode);
 				ExceptionlessClient.Default.ProcessQueue();
 			}
