@@ -391,8 +391,8 @@ namespace DEN
 					{
 						if (_Crashes >= MaximumConsecutiveCrashes)
 						{
-							Log.Warn("{0} paused on {ServiceMachineName} because it cannot be recycled after {MaximumConsecutiveCrashes} consecutive attempts.  The service will not resume until {ServiceName} is manually restarted or the Monitor Service Control Page is used to force the restart.", TimeSpan.FromMilliseconds(ServiceConstants.TimerStandardInterval).TotalSeconds);
-							Continue(null);
+							Log.Warn("{0} paused on {ServiceMachineName} because it cannot be recycled after {MaximumConsecutiveCrashes} consecutive attempts.  The service will not resume until {ServiceName} is manually restarted or the Monitor Service Control Page is used to force the restart.", _Settings.DisplayName, Environment.MachineName, MaximumConsecutiveCrashes, _Settings.ServiceName);
+							_ResumeTimer.Stop();
 						}
 						else if (ProcessChecker.IsAlreadyRunning(ServiceConstants.ServiceName, _Settings.InstanceName, true))
 						{
