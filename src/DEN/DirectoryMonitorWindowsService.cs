@@ -387,7 +387,7 @@ namespace DEN
 			{
 				if (_Paused)
 				{
-					if (_CrashCheckTime < DateTime.Now.AddMilliseconds(ServiceConstants.CrashCheckInterval))
+					if (_CrashCheckTime < DateTime.Now.AddMilliseconds(-ServiceConstants.CrashCheckInterval))
 					{
 						if (_Crashes >= MaximumConsecutiveCrashes)
 						{

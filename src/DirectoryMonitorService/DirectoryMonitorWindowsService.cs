@@ -519,7 +519,7 @@ namespace SyroNor.DirectoryMonitor.Service
             if (!this.disposed && this.inPauseState)
             {
                 // Throttle the resume requests
-                if (this.lastResumeAttemptAt <= DateTime.Now.AddMilliseconds(CheckMonitorPauseStatusIntervalInMs))
+                if (this.lastResumeAttemptAt <= DateTime.Now.AddMilliseconds(-CheckMonitorPauseStatusIntervalInMs))
                 {
                     if (this.attemptedResumes >= MaxResumeAttempts)
                     {
