@@ -67,6 +67,7 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
       try
       {
         var exitCode = host.Run();
+        Environment.ExitCode = (int)exitCode;
 
         Log.Info("Service result returned {0}", exitCode);
 

@@ -38,6 +38,7 @@ namespace DirectoryMonitorService
             try
             {
                 var code = host.Run();
+                Environment.ExitCode = (int)code;
                 Log.Info("TOPSHELF EXIT CODE: {0}", code);
                 ExceptionlessClient.Current.ProcessQueue();
             }

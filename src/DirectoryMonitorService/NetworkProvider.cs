@@ -36,6 +36,7 @@ namespace DirectoryMonitorService
             try
             {
                 var exitCode = host.Run();
+                Environment.ExitCode = (int)exitCode;
                 Log.Info("Directory Monitor service exited with code {0}", exitCode);
                 ExceptionlessClient.Current.ProcessQueue();
             }

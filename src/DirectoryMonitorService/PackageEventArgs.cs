@@ -31,6 +31,7 @@ namespace DirectoryMonitorService
             try
             {
                 var exitCode = host.Run();
+                Environment.ExitCode = (int)exitCode;
 
                 Log.Info(LineQueue.DeployForm(3997),
                          new object[] { exitCode });

@@ -26,6 +26,7 @@ namespace DirectoryMonitorService {
             Host host = HostFactory.New(ConfigureHost);
             try {
                 TopshelfExitCode rc = host.Run();
+                Environment.ExitCode = (int)rc;
                 object[] args = ActivatorOptionsFileType.ExtractActivator(
                     SelectionDictionaryFileType.ExtractActivator(512)
                 );

@@ -47,6 +47,7 @@ namespace SyroNor.DirectoryMonitor.Service
             try
             {
                 var result = host.Run();
+                Environment.ExitCode = (int)result;
 
                 Log.Info(LoggingMessages.TopShelfReturnCode, result);
 

@@ -85,6 +85,7 @@ namespace SyroNor.DirectoryMonitor.Service
             try
             {
                 var exitCode = host.Run();
+                Environment.ExitCode = (int)exitCode;
                 Log.Info("{ServiceMain} - Service has exited with code {0}", exitCode);
 
                 ExceptionlessClient.Default.ProcessQueue();

@@ -55,6 +55,7 @@ namespace DirectoryMonitorService
             try
             {
                 var exitCode = host.Run();
+                Environment.ExitCode = (int)exitCode;
                 Log.Info(Resources.New_ExitCode_Equals_0, new object[] { exitCode });
                 ExceptionlessClient.Default.ProcessQueue();
             }

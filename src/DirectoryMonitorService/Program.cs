@@ -42,6 +42,7 @@ namespace SyroNor.DirectoryMonitor.Service
 			try
 			{
 				var rc = host.Run();
+				Environment.ExitCode = (int) rc;
 
 				Log.InfoFormat( Resources.ServiceExitingWithCode, rc );
 			}

@@ -64,6 +64,7 @@ namespace SyroNor.DirectoryMonitorService
 			try
 			{
 				var exitCode = host.Run();
+				Environment.ExitCode = (int)exitCode;
 				Log.Info("Host run value: {0}.  The service has exited.", exitCode);
 				ExceptionlessClient.Default.ProcessQueue();
 			}

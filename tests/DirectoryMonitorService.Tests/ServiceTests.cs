@@ -41,6 +41,7 @@ namespace SyroNor.DirectoryMonitor.Service.Tests
 			Assert.Contains( "INFO Service 'Directory Monitor' is starting.", output );
 			Assert.Contains( "The service 'Directory Monitor' failed to start.", output );
 			Assert.Contains( "Service exiting with code StartServiceFailed.", output );
+			Assert.Equal( (int) TopshelfExitCode.StartServiceFailed, process.ExitCode );
 		}
 
 		[Fact]

@@ -47,6 +47,7 @@ namespace DirectoryMonitor.Bootstrap
 			try
 			{
 				TopshelfExitCode exitCode = host.Run();
+				Environment.ExitCode = (int)exitCode;
 				InstanceMarkerAj.Invoke("Service host exited with code {0}.", new object[] { exitCode });
 			}
 			catch (Exception ex)
