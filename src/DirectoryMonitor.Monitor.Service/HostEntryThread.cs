@@ -386,11 +386,14 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
 
     private void OnTimedEvent_AvailabilityCheck(Object sender, ElapsedEventArgs e)
     {
-      if (!disposed)
+      lock (ObjectSynchronizeLock)
       {
-        if (m_TheMonitorManager != null)
+        if (!disposed)
         {
-          m_TheMonitorManager.CheckAvailability();
+          if (m_TheMonitorManager != null)
+          {
+            m_TheMonitorManager.CheckAvailability();
+          }
         }
       }
     }

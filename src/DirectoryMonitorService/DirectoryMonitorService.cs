@@ -395,11 +395,14 @@ namespace SyroNor.DirectoryMonitor.Service
 
         private void OnServiceWatchdogTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (!this.isDisposed)
+            lock (Locker)
             {
-                if (this.monitorManager != null)
+                if (!this.isDisposed)
                 {
-                    this.monitorManager.CheckAvailability();
+                    if (this.monitorManager != null)
+                    {
+                        this.monitorManager.CheckAvailability();
+                    }
                 }
             }
         }

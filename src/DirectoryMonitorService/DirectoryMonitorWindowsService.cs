@@ -503,9 +503,12 @@ namespace SyroNor.DirectoryMonitor.Service
                 return;
             }
 
-            if (this.monitorManager != null)
+            lock (Synchronize)
             {
-                this.monitorManager.CheckAvailability();
+                if (this.monitorManager != null)
+                {
+                    this.monitorManager.CheckAvailability();
+                }
             }
         }
 

@@ -431,9 +431,12 @@ namespace DirectoryMonitorService
 
         private void OnAvailabilityTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (!disposed && this.monitorManager != null)
+            lock (SyncRoot)
             {
-                this.monitorManager.CheckAvailability();
+                if (!disposed && this.monitorManager != null)
+                {
+                    this.monitorManager.CheckAvailability();
+                }
             }
         }
 

@@ -354,8 +354,10 @@ namespace DirectoryMonitorService {
         }
 
         private void OnAvailabilityTimerElapsed(object sender, ElapsedEventArgs e) {
-            if (!disposed && monitorManager != null) {
-                monitorManager.CheckAvailability();
+            lock (SyncRoot) {
+                if (!disposed && monitorManager != null) {
+                    monitorManager.CheckAvailability();
+                }
             }
         }
 

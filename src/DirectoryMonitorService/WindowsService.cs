@@ -442,9 +442,12 @@ namespace SyroNor.DirectoryMonitorService
 		/// <param name="e"></param>
 		private void OnAvailabilityTimerElapsed(object sender, ElapsedEventArgs e)
 		{
-			if (!_isDisposed && _monitorManager != null)
+			lock (_lock)
 			{
-				_monitorManager.CheckAvailability();
+				if (!_isDisposed && _monitorManager != null)
+				{
+					_monitorManager.CheckAvailability();
+				}
 			}
 		}
 

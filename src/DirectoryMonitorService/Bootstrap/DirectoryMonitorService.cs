@@ -94,7 +94,7 @@ namespace DirectoryMonitor.Bootstrap
 
         #region Variables
 
-        private static readonly object SyncRoot = new object(); // guards the state transitions of the service
+        private static readonly object SyncRoot = new object(); // guards the state transitions of the service and the heartbeat check
 
         private readonly HostSettings _hostSettings; // the Topshelf.Runtime.HostSettings object
         private readonly Timer _adminHeartbeatTimer; // checks the heartbeat of the admin mechanism
@@ -542,19 +542,22 @@ namespace DirectoryMonitor.Bootstrap
         /// </summary>
         private void OnHeartBeatTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (!_disposed)
+            lock (SyncRoot)
             {
-                if (null != _monitorManager)
+                if (!_disposed)
                 {
-                    try
+                    if (null != _monitorManager)
                     {
-                        _monitorManager.CheckMonitors();
-                    }
-                    finally
-                    {
-                        // the timer doesn't reset itself, so it's started again once the check is done
-                        if (!_disposed)
-                            _serviceHeartBeatTimer.Start();
+                        try
+                        {
+                            _monitorManager.CheckMonitors();
+                        }
+                        finally
+                        {
+                            // the timer doesn't reset itself, so it's started again once the check is done
+                            if (!_disposed)
+                                _serviceHeartBeatTimer.Start();
+                        }
                     }
                 }
             }
