@@ -429,23 +429,34 @@ namespace SyroNor.DirectoryMonitor.Service
                         }
                         else
                         {
-                            var controlProcess = Process.GetProcessesByName(AppInfo.MonitoringControlProcessName).FirstOrDefault();
-                            if (controlProcess != null && !controlProcess.HasExited)
+                            var controlProcesses = Process.GetProcessesByName(AppInfo.MonitoringControlProcessName);
+                            var controlProcess = controlProcesses.FirstOrDefault();
+                            try
                             {
-                                this.lastResumeAttempt = DateTime.Now;
-                                this.resumeAttempts++;
-
-                                Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed_2, controlProcess.Id, this.resumeAttempts);
-
-                                if (!controlProcess.Responding)
+                                if (controlProcess != null && !controlProcess.HasExited)
                                 {
-                                    Log.Warn(LoggingMessages.MonitoringWatchdogTimerElapsed_3);
+                                    this.lastResumeAttempt = DateTime.Now;
+                                    this.resumeAttempts++;
+
+                                    Log.Debug(LoggingMessages.MonitoringWatchdogTimerElapsed_2, controlProcess.Id, this.resumeAttempts);
+
+                                    if (!controlProcess.Responding)
+                                    {
+                                        Log.Warn(LoggingMessages.MonitoringWatchdogTimerElapsed_3);
+                                    }
+                                }
+                                else
+                                {
+                                    Log.Warn(LoggingMessages.MonitoringWatchdogTimerElapsed_4, this.hostSettings.DisplayName);
+                                    this.Continue(null);
                                 }
                             }
-                            else
+                            finally
                             {
-                                Log.Warn(LoggingMessages.MonitoringWatchdogTimerElapsed_4, this.hostSettings.DisplayName);
-                                this.Continue(null);
+                                foreach (var process in controlProcesses)
+                                {
+                                    process.Dispose();
+                                }
                             }
                         }
                     }

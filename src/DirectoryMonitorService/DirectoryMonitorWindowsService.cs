@@ -539,19 +539,30 @@ namespace SyroNor.DirectoryMonitor.Service
                         return;
                     }
 
-                    var process = Process.GetProcessesByName("DirectoryMonitorService").FirstOrDefault();
-                    if (process != null && !process.HasExited)
+                    var processes = Process.GetProcessesByName("DirectoryMonitorService");
+                    var process = processes.FirstOrDefault(candidate => candidate.Id != Process.GetCurrentProcess().Id);
+                    try
                     {
-                        this.lastResumeAttemptAt = DateTime.Now;
-                        this.attemptedResumes++;
-                        Log.Debug("{CheckMonitorResumeTimerRoutine} - Delaying monitor resume until completion of process {{{0}}} (Elapsed Attempts: {1})...", process.Id, this.attemptedResumes);
-
-                        if (!process.Responding)
+                        if (process != null && !process.HasExited)
                         {
-                            Log.Warn(@"EXTEND MONITOR RESUME: Attempting to resume before Gategay is responding, if this continues, may want to look at setting a smaller number for SessionLocking -> AllowableSessionTimeDifference in our DalvoNex.ApplicationServer.exe.config");
-                        }
+                            this.lastResumeAttemptAt = DateTime.Now;
+                            this.attemptedResumes++;
+                            Log.Debug("{CheckMonitorResumeTimerRoutine} - Delaying monitor resume until completion of process {{{0}}} (Elapsed Attempts: {1})...", process.Id, this.attemptedResumes);
 
-                        return;
+                            if (!process.Responding)
+                            {
+                                Log.Warn(@"EXTEND MONITOR RESUME: Attempting to resume before Gategay is responding, if this continues, may want to look at setting a smaller number for SessionLocking -> AllowableSessionTimeDifference in our DalvoNex.ApplicationServer.exe.config");
+                            }
+
+                            return;
+                        }
+                    }
+                    finally
+                    {
+                        foreach (var candidate in processes)
+                        {
+                            candidate.Dispose();
+                        }
                     }
 
                     Log.Warn("{{{0} CheckMonitorResumeTimerRoutine}} - Trying to resume monitors automatically...", this.hostSettings.DisplayName);

@@ -473,20 +473,31 @@ namespace DirectoryMonitorService
             }
             else
             {
-                var process = Process.GetProcessesByName(ProductInfo.ExeName).FirstOrDefault();
-                if (process != null)
+                var processes = Process.GetProcessesByName(ProductInfo.ExeName);
+                var process = processes.FirstOrDefault();
+                try
                 {
-                    if (!process.HasExited)
+                    if (process != null)
                     {
-                        this.lastResumeAttempt = DateTime.Now;
-                        this.resumeAttempts++;
-                        Log.Debug(Resources.New_Process_Exists_ID_Equals_0_Attempt_1, new object[] { process.Id, this.resumeAttempts });
-                        if (!process.Responding)
+                        if (!process.HasExited)
                         {
-                            Log.Warn((Resources.New_Process_ID_0_Is_Not_Responding));
-                        }
+                            this.lastResumeAttempt = DateTime.Now;
+                            this.resumeAttempts++;
+                            Log.Debug(Resources.New_Process_Exists_ID_Equals_0_Attempt_1, new object[] { process.Id, this.resumeAttempts });
+                            if (!process.Responding)
+                            {
+                                Log.Warn(Resources.New_Process_ID_0_Is_Not_Responding, new object[] { process.Id });
+                            }
 
-                        return;
+                            return;
+                        }
+                    }
+                }
+                finally
+                {
+                    foreach (var each in processes)
+                    {
+                        each.Dispose();
                     }
                 }
 
