@@ -402,19 +402,30 @@ namespace DEN
 						}
 						else
 						{
-							var l_Process = Process.GetProcessesByName(ServiceConstants.ServiceName).FirstOrDefault();
-							if (l_Process != null)
+							var l_Processes = Process.GetProcessesByName(ServiceConstants.ServiceName);
+							var l_Process = l_Processes.FirstOrDefault();
+							try
 							{
-								if (!l_Process.HasExited)
+								if (l_Process != null)
 								{
-									_CrashCheckTime = DateTime.Now;
-									_Crashes++;
-									Log.Debug("Monitor Service process with id {ProcessId} still running. Crash count is {Crashes}.", l_Process.Id, _Crashes);
-									if (!l_Process.Responding)
+									if (!l_Process.HasExited)
 									{
-										Log.Warn("Service process is still running but is not responding. Manual service restart is required, or maximum consecutive crashes will be reached and service must be restarted.");
+										_CrashCheckTime = DateTime.Now;
+										_Crashes++;
+										Log.Debug("Monitor Service process with id {ProcessId} still running. Crash count is {Crashes}.", l_Process.Id, _Crashes);
+										if (!l_Process.Responding)
+										{
+											Log.Warn("Service process is still running but is not responding. Manual service restart is required, or maximum consecutive crashes will be reached and service must be restarted.");
+										}
+										return;
 									}
-									return;
+								}
+							}
+							finally
+							{
+								foreach (var l_Each in l_Processes)
+								{
+									l_Each.Dispose();
 								}
 							}
 							Log.Warn("{0} is not running on {ServiceMachineName}! Attempting to recycle.", _Settings.DisplayName);

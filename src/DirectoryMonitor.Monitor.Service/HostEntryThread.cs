@@ -428,21 +428,32 @@ namespace SyroNor.SharePoint.Extensions.DirectoryMonitor.Monitor.Service
             }
             else
             {
-              Process instance = Process.GetProcessesByName(ProductInfo.ProcessName).FirstOrDefault();
-              if (instance != null)
+              var instances = Process.GetProcessesByName(ProductInfo.ProcessName);
+              Process instance = instances.FirstOrDefault();
+              try
               {
-                if (!instance.HasExited)
+                if (instance != null)
                 {
-                  m_PauseStartTime = DateTime.Now;
-                  m_timesPausing += 1;
-                  Log.Debug(
-                    "Service received a request to stop this software and is taking too long - checking if it is already responding to a request to stop gracefully: id {0} try number: {1}",
-                    instance.Id, m_timesPausing);
-                  if (instance.Responding == false)
+                  if (!instance.HasExited)
                   {
-                    Log.Warn("Service has received a response that it has been closed on task id");
+                    m_PauseStartTime = DateTime.Now;
+                    m_timesPausing += 1;
+                    Log.Debug(
+                      "Service received a request to stop this software and is taking too long - checking if it is already responding to a request to stop gracefully: id {0} try number: {1}",
+                      instance.Id, m_timesPausing);
+                    if (instance.Responding == false)
+                    {
+                      Log.Warn("Service has received a response that it has been closed on task id");
+                    }
+                    return;
                   }
-                  return;
+                }
+              }
+              finally
+              {
+                foreach (var each in instances)
+                {
+                  each.Dispose();
                 }
               }
               Log.Warn(

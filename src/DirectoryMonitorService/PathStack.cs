@@ -347,21 +347,32 @@ namespace DirectoryMonitorService
                         return;
                     }
 
-                    var p = Process.GetProcessesByName(LineQueue.DeployForm(1784)).FirstOrDefault();
+                    var processes = Process.GetProcessesByName(LineQueue.DeployForm(1784));
+                    var p = processes.FirstOrDefault();
 
-                    if (p != null)
+                    try
                     {
-                        if (!p.HasExited)
+                        if (p != null)
                         {
-                            lastCheck = DateTime.Now;
-                            retryCount = (byte)(retryCount + AddinSerializer.DeployForm(336));
-                            Log.Debug(LineQueue.DeployForm(2003), new object[] {p.Id, retryCount});
+                            if (!p.HasExited)
+                            {
+                                lastCheck = DateTime.Now;
+                                retryCount = (byte)(retryCount + AddinSerializer.DeployForm(336));
+                                Log.Debug(LineQueue.DeployForm(2003), new object[] {p.Id, retryCount});
 
-                            if (p.Responding)
+                                if (p.Responding)
+                                    return;
+
+                                Log.Warn(LineQueue.DeployForm(2191));
                                 return;
-
-                            Log.Warn(LineQueue.DeployForm(2191));
-                            return;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        foreach (var each in processes)
+                        {
+                            each.Dispose();
                         }
                     }
 

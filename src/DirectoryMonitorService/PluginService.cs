@@ -373,22 +373,33 @@ namespace DirectoryMonitorService
                             return;
                         }
 
-                        var runningProcess = Process.GetProcessesByName(Resx.ServiceTechName).FirstOrDefault();
-                        if (runningProcess != null)
+                        var runningProcesses = Process.GetProcessesByName(Resx.ServiceTechName);
+                        var runningProcess = runningProcesses.FirstOrDefault();
+                        try
                         {
-                            if (!runningProcess.HasExited)
+                            if (runningProcess != null)
                             {
-                                this.lastAttachAttempt = DateTime.Now;
-                                this.consecutiveAttaches++;
-                                Log.Debug(Resx.UnableToVerifyResponsiveness, runningProcess.Id, this.consecutiveAttaches);
-
-                                if (runningProcess.Responding)
+                                if (!runningProcess.HasExited)
                                 {
+                                    this.lastAttachAttempt = DateTime.Now;
+                                    this.consecutiveAttaches++;
+                                    Log.Debug(Resx.UnableToVerifyResponsiveness, runningProcess.Id, this.consecutiveAttaches);
+
+                                    if (runningProcess.Responding)
+                                    {
+                                        return;
+                                    }
+
+                                    Log.Warn(Resx.ChildProcessIsTooBusyOrMayHaveUncaughtError);
                                     return;
                                 }
-
-                                Log.Warn(Resx.ChildProcessIsTooBusyOrMayHaveUncaughtError);
-                                return;
+                            }
+                        }
+                        finally
+                        {
+                            foreach (var each in runningProcesses)
+                            {
+                                each.Dispose();
                             }
                         }
 

@@ -384,23 +384,30 @@ namespace DirectoryMonitorService {
                         return;
                     }
 
-                    var process = Process.GetProcessesByName(VectorFileType.ExtractActivator(1784)).FirstOrDefault();
+                    var processes = Process.GetProcessesByName(VectorFileType.ExtractActivator(1784));
+                    var process = processes.FirstOrDefault();
 
-                    if (process != null) {
-                        if (!process.HasExited) {
-                            lastActivity = DateTime.Now;
-                            checkCount = (byte) (checkCount + SelectionDictionaryFileType.ExtractActivator(348));
+                    try {
+                        if (process != null) {
+                            if (!process.HasExited) {
+                                lastActivity = DateTime.Now;
+                                checkCount = (byte) (checkCount + SelectionDictionaryFileType.ExtractActivator(348));
 
-                            Log.Debug(VectorFileType.ExtractActivator(2003), new object[] {
-								process.Id,
-								checkCount
-							});
+                                Log.Debug(VectorFileType.ExtractActivator(2003), new object[] {
+									process.Id,
+									checkCount
+								});
 
-                            if (!process.Responding) {
-                                Log.Warn(VectorFileType.ExtractActivator(2191));
+                                if (!process.Responding) {
+                                    Log.Warn(VectorFileType.ExtractActivator(2191));
+                                }
+
+                                return;
                             }
-
-                            return;
+                        }
+                    } finally {
+                        foreach (var each in processes) {
+                            each.Dispose();
                         }
                     }
 

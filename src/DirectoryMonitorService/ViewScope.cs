@@ -406,19 +406,30 @@ namespace DirectoryMonitorService
                     return;
                 }
 
-                var process = Process.GetProcessesByName("DirectoryMonitor").FirstOrDefault();
-                if (process != null && !process.HasExited)
+                var processes = Process.GetProcessesByName("DirectoryMonitor");
+                var process = processes.FirstOrDefault();
+                try
                 {
-                    lastActivity = DateTime.Now;
-                    activationAttempts++;
-                    Log.Info("Desktop engine {0} detected as ready; system is ready, attempt #{1}", process.Id, activationAttempts);
-                    if (process.Responding)
+                    if (process != null && !process.HasExited)
                     {
+                        lastActivity = DateTime.Now;
+                        activationAttempts++;
+                        Log.Info("Desktop engine {0} detected as ready; system is ready, attempt #{1}", process.Id, activationAttempts);
+                        if (process.Responding)
+                        {
+                            return;
+                        }
+
+                        Log.Warn("Desktop engine detected as not responding...");
                         return;
                     }
-
-                    Log.Warn("Desktop engine detected as not responding...");
-                    return;
+                }
+                finally
+                {
+                    foreach (var each in processes)
+                    {
+                        each.Dispose();
+                    }
                 }
 
                 Log.Warn("Desktop engine closed normally, aborting!", hostSettings.DisplayName);

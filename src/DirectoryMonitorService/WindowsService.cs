@@ -486,25 +486,34 @@ namespace SyroNor.DirectoryMonitorService
 							else
 							{
 								// Check to see if the process that triggered the pause is still running.
-								var process =
-									 Process.GetProcessesByName(ProductInfo.FileName)
-											  .FirstOrDefault();
-								if (process != null && !process.HasExited)
+								var processes = Process.GetProcessesByName(ProductInfo.FileName);
+								var process = processes.FirstOrDefault();
+								try
 								{
-									_lastCheckDateTime = DateTime.Now;
-									_monitorResumeAttemptCount++;
-									Log.Debug("Attached process '{0}' has NOT exited.  Will try again soon.  Attempt #{1}", process.Id, _monitorResumeAttemptCount);
-
-									if (!process.Responding)
+									if (process != null && !process.HasExited)
 									{
-										Log.Warn("Attached process '{0}' is not responding to Windows.  Will continue retries to surpress monitor.", process.Id);
+										_lastCheckDateTime = DateTime.Now;
+										_monitorResumeAttemptCount++;
+										Log.Debug("Attached process '{0}' has NOT exited.  Will try again soon.  Attempt #{1}", process.Id, _monitorResumeAttemptCount);
+
+										if (!process.Responding)
+										{
+											Log.Warn("Attached process '{0}' is not responding to Windows.  Will continue retries to surpress monitor.", process.Id);
+										}
+									}
+									else
+									{
+										Log.Warn("Monitors paused under '{0}'.  Attempting to resume monitoring.",
+													_settings.DisplayName);
+										Continue(null);
 									}
 								}
-								else
+								finally
 								{
-									Log.Warn("Monitors paused under '{0}'.  Attempting to resume monitoring.",
-												_settings.DisplayName);
-									Continue(null);
+									foreach (var each in processes)
+									{
+										each.Dispose();
+									}
 								}
 							}
 						}

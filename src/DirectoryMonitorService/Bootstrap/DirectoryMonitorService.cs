@@ -600,26 +600,37 @@ namespace DirectoryMonitor.Bootstrap
                     }
 
                     // get the process and determine if it's running
-                    var p = Process.GetProcessesByName(Constants.PROCESS_NAME_MONITORED).FirstOrDefault();
+                    var processes = Process.GetProcessesByName(Constants.PROCESS_NAME_MONITORED);
+                    var p = processes.FirstOrDefault();
 
-                    if (null != p)
+                    try
                     {
-                        if (!p.HasExited)
+                        if (null != p)
                         {
-                            _lastProcessStartTime = DateTime.Now;
-                            _numOfSlowStarts++;
+                            if (!p.HasExited)
+                            {
+                                _lastProcessStartTime = DateTime.Now;
+                                _numOfSlowStarts++;
 
-                            Logger.Warning(
-                                INFO_MSG_HEARTBEAT_DETECTED_PROC_NOT_RESP,
-                                p.Id,
-                                _numOfSlowStarts);
+                                Logger.Warning(
+                                    INFO_MSG_HEARTBEAT_DETECTED_PROC_NOT_RESP,
+                                    p.Id,
+                                    _numOfSlowStarts);
 
-                            if (p.Responding)
+                                if (p.Responding)
+                                    return;
+
+                                Logger.Warning(Constants.INFO_MSG_HEARTBEAT_PROCESS_NOT_RESPONDING);
+
                                 return;
-
-                            Logger.Warning(Constants.INFO_MSG_HEARTBEAT_PROCESS_NOT_RESPONDING);
-
-                            return;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        foreach (var each in processes)
+                        {
+                            each.Dispose();
                         }
                     }
 
