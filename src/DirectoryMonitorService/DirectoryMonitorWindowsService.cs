@@ -540,7 +540,8 @@ namespace SyroNor.DirectoryMonitor.Service
                     }
 
                     var processes = Process.GetProcessesByName("DirectoryMonitorService");
-                    var process = processes.FirstOrDefault(candidate => candidate.Id != Process.GetCurrentProcess().Id);
+                    var currentProcessId = Process.GetCurrentProcess().Id;
+                    var process = processes.FirstOrDefault(candidate => candidate.Id != currentProcessId);
                     try
                     {
                         if (process != null && !process.HasExited)
